@@ -1,0 +1,10 @@
+namespace Physics
+{
+    /// <summary>
+    /// Effect that can act on any entity.
+    /// </summary>
+    interface Effect
+    {
+        void ApplyEffect(Entities.Entity E);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Physics
+{
+    /// <summary>
+    /// An effect that acts on physics entities; the caller decides which ones to pass.
+    /// </summary>
+    internal interface PhysicsEffect
+    {
+        void ApplyEffect(Entities.Physics.PhysicsE E);
+    }
+}
