@@ -5,16 +5,6 @@ using System.Collections;
 
 namespace Physics
 {
-    /// <summary>
-    /// was* marks the first frame of a transition; is* marks a held state after that.
-    /// </summary>
-    enum State
-    {
-        isPressed,
-        wasPressed,
-        isReleased,
-        wasReleased
-    }
     static class InputMonitor
     {
         /// <summary>

@@ -210,7 +210,7 @@ namespace Physics
 
             // so now lets test if the intersection point if between the endpoint of the lines
             float UaUp = (bx2 - bx1) * (ay1 - by1) - (by2 - by1) * (ax1 - bx1);
-            float UbUp = (by2 - by1) * (ax1 - bx1) - (bx2 - bx1) * (ay1 - by1);
+            float UbUp = (ax2 - ax1) * (ay1 - by1) - (ay2 - ay1) * (ax1 - bx1);
 
             float Ua = UaUp / Ca;
             float Ub = UbUp / Ca;

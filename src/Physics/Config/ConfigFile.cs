@@ -7,7 +7,7 @@ namespace Physics.Config
         /// <summary>
         /// Relative to the working directory.
         /// </summary>
-        protected string configFolder = "Key Configs\\";
+        protected string configFolder = "Key Configs/";
 
         /// <summary>
         /// A missing file yields an empty list, leaving every default binding in place.
