@@ -282,6 +282,15 @@ namespace ValheimPhysics
         internal float ContactTime;
     }
 
+    /// <summary>
+    /// The deck velocity BoatJumpPatch took off the body before Jump, given back after it.
+    /// </summary>
+    internal struct JumpFrame
+    {
+        internal Rigidbody Body;
+        internal Vector3 Velocity;
+    }
+
     [HarmonyPatch(typeof(Character), "ApplyGroundForce")]
     internal static class BoatPatch
     {
