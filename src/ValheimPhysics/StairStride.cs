@@ -479,7 +479,7 @@ namespace ValheimPhysics
     static void Postfix(Player player, ref Vector3 __result)
     {
       if (!PhysicsPlugin.StairReady || !player || player.InBed() || player.IsAttached() || player.IsSitting()) return;
-      try { __result.y -= StairStride.OffsetOf(player); }
+      try { __result.y += StairStride.OffsetOf(player); }
       catch (Exception ex) { StairStride.Clear(); PhysicsPlugin.Fail(ref PhysicsPlugin.StairReady, "stair feet", ex); }
     }
   }

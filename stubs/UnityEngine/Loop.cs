@@ -9,7 +9,9 @@
 //   - for each fixed step of Time.fixedDeltaTime (0.02) the frame reaches: FixedUpdate (Time.time
 //     is then the fixed step's time, Time.deltaTime fixedDeltaTime), then every non-kinematic
 //     Rigidbody on an active GameObject moves (gravity if useGravity, velocity and angular
-//     velocity over the step, constraints honoured);
+//     velocity over the step, constraints honoured); then, for each live trigger collider and each
+//     other live collider touching it (a Rigidbody on either), OnTriggerStay(other) on the live
+//     MonoBehaviours of the trigger's GameObject;
 //   - LateUpdate.
 // Loop.Step() runs a frame of exactly one fixed step. Messages are called by name, private or
 // not, in the order the GameObjects and their components were made. Object.Destroy acts at once.
@@ -60,6 +62,7 @@ namespace UnityEngine
                 {
                     if (!body.destroyed && body.gameObject.activeInHierarchy) body.Integrate(Time.fixedDeltaTime);
                 }
+                Triggers();
             }
             Time.time = frameTime;
             Time.deltaTime = dt;
@@ -72,6 +75,36 @@ namespace UnityEngine
             {
                 if (behaviour.Live) behaviour.Send(message);
             }
+        }
+
+        static void Triggers()
+        {
+            List<Collider> live = All<Collider>().FindAll(c => c.enabled && !c.destroyed && c.gameObject.activeInHierarchy);
+            foreach (Collider trigger in live)
+            {
+                if (!trigger.isTrigger) continue;
+                foreach (Collider other in live)
+                {
+                    if (other == trigger || (!trigger.attachedRigidbody && !other.attachedRigidbody) || !Touching(trigger, other)) continue;
+                    foreach (MonoBehaviour behaviour in trigger.gameObject.Components<MonoBehaviour>())
+                    {
+                        if (behaviour.Live) behaviour.Send("OnTriggerStay", other);
+                    }
+                }
+            }
+        }
+
+        // Two convex shapes touch where stepping between their closest points closes the gap.
+        static bool Touching(Collider a, Collider b)
+        {
+            Vector3 p = b.transform.position;
+            for (int i = 0; i < 32; i++)
+            {
+                Vector3 q = a.ClosestPoint(p);
+                p = b.ClosestPoint(q);
+                if ((p - q).sqrMagnitude < 1e-6f) return true;
+            }
+            return false;
         }
 
         // Taken before the calls, so components added or destroyed on the way do not upset it.
