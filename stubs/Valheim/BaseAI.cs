@@ -1,6 +1,6 @@
 // Stand-in for the game's creature AI (BaseAI, MonsterAI): on the owning peer, each physics step a
 // creature follows its m_follow target or, with none, wanders near home (its patrol point when one
-// is set, else where it woke) by steering its Character.
+// is set, else where it woke) by steering its Character; a ridden one is left to its rider.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -23,9 +23,10 @@ public class BaseAI : MonoBehaviour
         m_spawnPoint = transform.position;
     }
 
+    /// <summary>A ridden creature goes where its rider steers it (SetMoveDir), not where its AI would.</summary>
     protected virtual void FixedUpdate()
     {
-        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (!m_nview.IsValid() || !m_nview.IsOwner() || m_character.HaveRider()) return;
         UpdateAI(Time.fixedDeltaTime);
     }
 

@@ -1,0 +1,125 @@
+// The "creatures" scene: a ship sailing at 4 m/s and turning at 0.3 rad/s with tamed creatures on
+// its deck, the player riding a lox among them. Shows the ridden lox's slide angle (B8), idle ones
+// held on their deck spots (B9), one kept aboard (B10) and one taken over from another player (B11).
+using System;
+using UnityEngine;
+
+namespace ValheimHost
+{
+    internal static class CreaturesScene
+    {
+        private const float Speed = 4f, Turn = 0.3f;
+        // The session of another player on the same ship.
+        private const long OtherPeer = 7;
+
+        private static Ship ship;
+        private static Rigidbody hull;
+
+        internal static void Run()
+        {
+            World.Load();
+            ship = World.MakeShip(new Vector3(0f, 31f, 0f));
+            hull = ship.GetComponent<Rigidbody>();
+            Player player = World.MakePlayer(new Vector3(1.5f, 31f, 3f));
+            Character lox = Make("Lox", new Vector3(0f, 0f, 3f));
+            Sadle sadle = World.MakeSaddle(lox);
+            player.AttachStart(sadle.m_attachPoint, false, new Vector3(1.5f, -1.2f, 0f));
+            Character wolf = Make("Wolf", new Vector3(1f, 0f, 1.5f));
+            wolf.GetComponent<MonsterAI>().m_follow = player.gameObject;
+            Character boar = Make("Boar", new Vector3(-1f, 0f, -3f));
+            boar.GetComponent<MonsterAI>().SetPatrolPoint();
+            Character hen = Make("Hen", new Vector3(1f, 0f, -1f));
+            Character neck = Make("Neck", new Vector3(-1f, 0f, 0f));
+            // Both run by the other player; its plug-in has stamped the neck with its own session.
+            hen.GetComponent<ZNetView>().GetZDO().SetOwner(OtherPeer);
+            neck.GetComponent<ZNetView>().GetZDO().SetOwner(OtherPeer);
+            neck.GetComponent<ZNetView>().GetZDO().Set("renritix.physics.aboardOwner", OtherPeer);
+            Console.WriteLine("our session " + ZDOMan.GetSessionID() + ", the other player's " + OtherPeer);
+            Console.WriteLine("B8 footing: slide angle of the ridden lox " + lox.GetSlideAngle().ToString("0.0") + ", the wolf "
+                + wolf.GetSlideAngle().ToString("0.0") + ", the player " + player.GetSlideAngle().ToString("0.0"));
+
+            // B9: once settled, a wave knocks the idle wolf (following the player) and the lox 0.5 m aside.
+            Vector3 henSpot = Local(hen.transform.position), neckSpot = Local(neck.transform.position);
+            Action other = () =>
+            {
+                // The other player moves his creatures with the ship.
+                Follow(hen, henSpot);
+                Follow(neck, neckSpot);
+            };
+            Sail(50, other);
+            Vector3 wolfSpot = Local(wolf.transform.position), loxSpot = Local(lox.transform.position);
+            wolf.transform.position += ship.transform.right * 0.5f;
+            lox.transform.position += ship.transform.right * 0.5f;
+            Sail(1, other);
+            Console.WriteLine("B9 deck hold: knocked 0.5 m aside, a frame later the wolf / ridden lox stand "
+                + Off(wolf, wolfSpot) + " / " + Off(lox, loxSpot) + " m from their deck spots");
+
+            // B10 and B11: ten seconds of sailing.
+            ZDO stay = boar.GetComponent<ZNetView>().GetZDO();
+            Vector3 boarStart = Local(boar.transform.position), point = stay.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
+            int moved = 0;
+            Sail(500, () =>
+            {
+                other();
+                Vector3 now = stay.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
+                if (now != point) moved++;
+                point = now;
+            });
+            Console.WriteLine("B10 stay aboard: after 10 s the boar (following no one, told to stay) is " + Aboard(boar) + ", "
+                + Off(boar, boarStart) + " m from its first deck spot; its stay point moved with the ship " + moved
+                + " times, now " + Utils.DistanceXZ(point, boar.transform.position).ToString("0.00") + " m from it");
+            Console.WriteLine("B11 claim: hen " + Claim(hen) + "; neck " + Claim(neck));
+        }
+
+        // A tamed creature (this peer's) at a spot in deck space.
+        private static Character Make(string name, Vector3 spot)
+        {
+            Character creature = World.MakeCreature(ship.transform.TransformPoint(spot));
+            creature.name = name;
+            return creature;
+        }
+
+        private static void Sail(int frames, Action each = null)
+        {
+            World.Frames(frames, i =>
+            {
+                if (each != null) each();
+                hull.linearVelocity = ship.transform.forward * Speed;
+                hull.angularVelocity = new Vector3(0f, Turn, 0f);
+            });
+        }
+
+        private static void Follow(Character creature, Vector3 spot)
+        {
+            if (creature.GetComponent<ZNetView>().IsOwner()) return;
+            creature.transform.position = ship.transform.TransformPoint(spot);
+        }
+
+        private static string Claim(Character creature)
+        {
+            ZDO zdo = creature.GetComponent<ZNetView>().GetZDO();
+            return "owner " + zdo.GetOwner() + ", stamped session " + zdo.GetLong("renritix.physics.aboardOwner", 0L)
+                + ", take-overs " + zdo.GetInt("renritix.physics.aboardStamp", 0);
+        }
+
+        private static string Aboard(Character creature)
+        {
+            return creature.InNumShipVolumes > 0 ? "aboard" : "overboard";
+        }
+
+        private static string Off(Character creature, Vector3 spot)
+        {
+            return Flat(Local(creature.transform.position) - spot).magnitude.ToString("0.00");
+        }
+
+        private static Vector3 Local(Vector3 world)
+        {
+            return ship.transform.InverseTransformPoint(world);
+        }
+
+        private static Vector3 Flat(Vector3 v)
+        {
+            return new Vector3(v.x, 0f, v.z);
+        }
+    }
+}
