@@ -10,6 +10,11 @@ namespace ValheimHost
     {
         private static readonly Dictionary<string, Action> Scenes = new Dictionary<string, Action>
         {
+            { "stairs", StairsScene.Run },
+            { "boat", BoatScene.Run },
+            { "creatures", CreaturesScene.Run },
+            { "dive", DiveScene.Run },
+            { "mount", MountScene.Run },
         };
 
         private static int Main(string[] args)
