@@ -155,7 +155,7 @@ namespace ValheimHost
         /// a model with an Animator, and a saddle whose mesh, on one bone, is the seat with a rein
         /// hoop at each front corner.
         /// </summary>
-        private static Character MakeMount(string name, Vector3 feet, float seat, float radius)
+        internal static Character MakeMount(string name, Vector3 feet, float seat, float radius)
         {
             Character mount = World.MakeCreature(feet);
             mount.gameObject.name = name;

@@ -112,7 +112,7 @@ namespace ValheimHost
         }
 
         /// <summary>The player's model: an Animator with two foot bones, a stride apart, and the game's CharacterAnimEvent.</summary>
-        private static CharacterAnimEvent MakeVisual(Player body)
+        internal static CharacterAnimEvent MakeVisual(Player body)
         {
             GameObject visual = new GameObject("Visual");
             visual.transform.SetParent(body.transform, false);

@@ -70,12 +70,13 @@ namespace ValheimHost
         }
 
         /// <summary>Flat still ground, 40 x 40 m, top is the middle of its top face.</summary>
-        internal static void MakeGround(Vector3 top)
+        internal static GameObject MakeGround(Vector3 top)
         {
             GameObject ground = new GameObject("Terrain");
             ground.layer = LayerMask.NameToLayer("terrain");
             ground.transform.position = top + Vector3.down * 0.5f;
             ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+            return ground;
         }
 
         /// <summary>Runs frames (one fixed step each), calling each before every frame with its number.</summary>

@@ -7,6 +7,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
+using ValheimHost;
 using Xunit;
 
 namespace ValheimPhysics.Tests
@@ -132,7 +133,7 @@ namespace ValheimPhysics.Tests
         public void UnloadRemovesEveryPatch()
         {
             Character lox = host.Creature(new Vector3(0f, 31f, 2f));
-            player.AttachStart(host.Saddle(lox).m_attachPoint, false, Vector3.right);
+            player.AttachStart(World.MakeSaddle(lox).m_attachPoint, false, Vector3.right);
             Assert.Equal(85f, lox.GetSlideAngle());
             UnityEngine.Object.Destroy(host.Plugin.gameObject);
             try

@@ -1,6 +1,7 @@
 // Jobs B8 (mount footing), B9 (creature deck hold), B10 (creature stay aboard) and B11 (claim
 // aboard), through the plug-in as the host loads it, with tamed creatures on a ship.
 using UnityEngine;
+using ValheimHost;
 using Xunit;
 
 namespace ValheimPhysics.Tests
@@ -27,7 +28,7 @@ namespace ValheimPhysics.Tests
         {
             Character lox = host.Creature(new Vector3(0f, 31f, 2f));
             Character wolf = host.Creature(new Vector3(1f, 31f, -2f));
-            player.AttachStart(host.Saddle(lox).m_attachPoint, false, Vector3.right);
+            player.AttachStart(World.MakeSaddle(lox).m_attachPoint, false, Vector3.right);
             host.Set(PhysicsPlugin.MountSlideAngle, 60f);
             Assert.Equal(60f, lox.GetSlideAngle());
             Assert.Equal(45f, wolf.GetSlideAngle());
@@ -39,7 +40,7 @@ namespace ValheimPhysics.Tests
         public void IdleCreatureStaysOnItsDeckSpot(bool ridden)
         {
             Character creature = host.Creature(new Vector3(1f, 31f, 2f));
-            if (ridden) player.AttachStart(host.Saddle(creature).m_attachPoint, false, Vector3.right);
+            if (ridden) player.AttachStart(World.MakeSaddle(creature).m_attachPoint, false, Vector3.right);
             else creature.GetComponent<MonsterAI>().m_follow = player.gameObject;
             PluginHost.Sail(ship, Speed, Turn, 50);
             Vector3 spot = ship.transform.InverseTransformPoint(creature.transform.position);

@@ -3,9 +3,9 @@
 // Body's claim and limits, and the dismount clip pick.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using HarmonyLib;
 using UnityEngine;
+using ValheimHost;
 using ValheimPhysics.Motion;
 using ValheimPhysics.MotionData.Mount;
 using Xunit;
@@ -297,31 +297,13 @@ namespace ValheimPhysics.Tests
         }
 
         /// <summary>
-        /// A mount at the origin facing +z: its body a capsule along it under the seat, a model
-        /// with an Animator, and a saddle whose mesh, on one bone, has a rein hoop at each front
-        /// corner within the arms' reach of a rider standing on the seat.
+        /// The mount scene's mount at the origin, its body 0.45 m in radius, but the saddle's rein
+        /// hoops within the arms' reach of a rider standing on the seat.
         /// </summary>
         private Character Mount(string name, float seat)
         {
-            Character mount = host.Creature(Vector3.zero);
-            mount.gameObject.name = name;
-            mount.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
-            CapsuleCollider barrel = mount.GetComponent<CapsuleCollider>();
-            barrel.direction = 2;
-            barrel.radius = 0.45f;
-            barrel.height = 1.8f;
-            barrel.center = new Vector3(0f, seat - 0.55f, 0f);
-            mount.m_visual = new GameObject("Visual");
-            mount.m_visual.transform.SetParent(mount.transform, false);
-            mount.m_visual.AddComponent<Animator>();
-            Sadle sadle = host.Saddle(mount);
-            sadle.transform.localPosition = new Vector3(0f, seat - 0.1f, 0f);
-            sadle.m_attachPoint.localPosition = new Vector3(0f, 0.1f, 0f);
-            Transform bone = new GameObject("SaddleBone").transform;
-            bone.SetParent(sadle.transform, false);
-            SkinnedMeshRenderer skin = sadle.gameObject.AddComponent<SkinnedMeshRenderer>();
-            skin.bones = new[] { bone };
-            skin.sharedMesh = new Mesh
+            Character mount = host.Made(MountScene.MakeMount(name, Vector3.zero, seat, 0.45f));
+            mount.GetComponentInChildren<SkinnedMeshRenderer>().sharedMesh = new Mesh
             {
                 vertices = new[] { new Vector3(-0.3f, 0f, 0f), new Vector3(0.3f, 0f, 0f), new Vector3(-0.25f, 1.1f, 0.25f), new Vector3(0.25f, 1.1f, 0.25f) },
                 bindposes = new[] { Matrix4x4.TRS(Vector3.zero, Quaternion.identity, Vector3.one) }
@@ -329,41 +311,11 @@ namespace ValheimPhysics.Tests
             return mount;
         }
 
-        // The rest skeleton, feet at the origin facing +z: humanoid bone, the model's name for it,
-        // its parent, its position. Right-side rows make the left too.
-        private static readonly string[] Skeleton =
-        {
-            "Hips Hips Visual 0 .95 0", "Spine Spine Hips 0 1.1 0", "Neck Neck Spine 0 1.45 0", "Head Head Neck 0 1.6 0",
-            "RightUpperArm RightArm Spine .18 1.4 0", "RightLowerArm RightForeArm RightArm .18 1.12 0",
-            "RightHand RightHand RightForeArm .18 .87 0", "RightMiddleProximal RightHandMiddle1 RightHand .18 .78 0",
-            "RightIndexProximal RightHandIndex1 RightHand .18 .79 .03", "RightLittleProximal RightHandPinky1 RightHand .18 .79 -.03",
-            "RightUpperLeg RightUpLeg Hips .1 .9 0", "RightLowerLeg RightLeg RightUpLeg .1 .5 0",
-            "RightFoot RightFoot RightLeg .1 .08 0", "RightToes RightToeBase RightFoot .1 .02 .14"
-        };
-
-        /// <summary>The local player with its model (m_visual): an Animator with the humanoid map of Skeleton.</summary>
+        /// <summary>The local player with the mount scene's model (m_visual): an Animator with a humanoid bone map.</summary>
         private Player Rider(Vector3 feet)
         {
             Player player = host.Player(feet);
-            GameObject visual = new GameObject("Visual");
-            visual.transform.SetParent(player.transform, false);
-            player.m_visual = visual;
-            Animator anim = visual.AddComponent<Animator>();
-            Dictionary<string, Transform> bones = new Dictionary<string, Transform> { { "Visual", visual.transform } };
-            foreach (string row in Skeleton)
-            {
-                foreach (bool left in row.Contains("Right") ? new[] { false, true } : new[] { false })
-                {
-                    string[] f = (left ? row.Replace("Right", "Left") : row).Split(' ');
-                    Transform bone = new GameObject(f[1]).transform;
-                    bone.SetParent(bones[f[2]], false);
-                    float x = float.Parse(f[3], CultureInfo.InvariantCulture);
-                    bone.position = player.transform.TransformPoint(new Vector3(left ? -x : x,
-                        float.Parse(f[4], CultureInfo.InvariantCulture), float.Parse(f[5], CultureInfo.InvariantCulture)));
-                    bones[f[1]] = bone;
-                    anim.SetBoneTransform((HumanBodyBones)Enum.Parse(typeof(HumanBodyBones), f[0]), bone);
-                }
-            }
+            MountScene.MakeRig(player);
             return player;
         }
     }

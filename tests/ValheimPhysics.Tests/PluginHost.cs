@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
 using UnityEngine;
+using ValheimHost;
 using ValheimPhysics;
 using Xunit;
 
@@ -44,57 +45,32 @@ namespace ValheimPhysics.Tests
             finally { Environment.CurrentDirectory = current; }
         }
 
+        // The example host's makers; what they make is destroyed at the next Clear().
         public Player Player(Vector3 feet)
         {
-            Player player = Body<Player>("Player", feet);
-            global::Player.m_localPlayer = player;
-            return player;
+            return Made(World.MakePlayer(feet));
         }
 
-        /// <summary>A tamed creature (MonsterAI, following no one).</summary>
         public Character Creature(Vector3 feet)
         {
-            Character creature = Body<Character>("Wolf", feet);
-            creature.m_tamed = true;
-            creature.gameObject.AddComponent<MonsterAI>();
-            return creature;
+            return Made(World.MakeCreature(feet));
         }
 
-        /// <summary>A ship: deck 4 x 10 m on "vehicle" with its top at deckTop, a volume 1 m below to 3 m above.</summary>
         public Ship Ship(Vector3 deckTop)
         {
-            GameObject ship = Made(new GameObject("Karve"));
-            ship.transform.position = deckTop;
-            ship.AddComponent<Rigidbody>().useGravity = false;
-            ship.AddComponent<ZNetView>();
-            Ship result = ship.AddComponent<Ship>();
-            BoxCollider deck = Child(ship, "deck", LayerMask.NameToLayer("vehicle"), new Vector3(0f, -0.25f, 0f));
-            deck.size = new Vector3(4f, 0.5f, 10f);
-            BoxCollider volume = Child(ship, "volume", 0, new Vector3(0f, 1f, 0f));
-            volume.size = new Vector3(4f, 4f, 10f);
-            volume.isTrigger = true;
-            return result;
+            return Made(World.MakeShip(deckTop));
         }
 
-        /// <summary>A saddle on the creature, its seat 1.2 m above the creature's feet.</summary>
-        public Sadle Saddle(Character creature)
-        {
-            GameObject saddle = new GameObject("Saddle");
-            saddle.transform.SetParent(creature.transform, false);
-            Sadle sadle = saddle.AddComponent<Sadle>();
-            sadle.m_attachPoint = new GameObject("attach").transform;
-            sadle.m_attachPoint.SetParent(sadle.transform, false);
-            sadle.m_attachPoint.localPosition = new Vector3(0f, 1.2f, 0f);
-            return sadle;
-        }
-
-        /// <summary>Flat still ground, 40 x 40 m, top is the middle of its top face.</summary>
         public void Ground(Vector3 top)
         {
-            GameObject ground = Made(new GameObject("Terrain"));
-            ground.layer = LayerMask.NameToLayer("terrain");
-            ground.transform.position = top + Vector3.down * 0.5f;
-            ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+            made.Add(World.MakeGround(top));
+        }
+
+        /// <summary>Destroys the part's GameObject at the next Clear().</summary>
+        public T Made<T>(T part) where T : Component
+        {
+            made.Add(part.gameObject);
+            return part;
         }
 
         /// <summary>Sets a setting until the next Clear().</summary>
@@ -108,11 +84,7 @@ namespace ValheimPhysics.Tests
         /// <summary>Runs frames (one fixed step each), calling each before every frame with its number.</summary>
         public static void Frames(int count, Action<int> each = null)
         {
-            for (int i = 0; i < count; i++)
-            {
-                if (each != null) each(i);
-                Loop.Step();
-            }
+            World.Frames(count, each);
         }
 
         /// <summary>
@@ -145,34 +117,6 @@ namespace ValheimPhysics.Tests
             if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
             try { Directory.Delete(Folder, true); }
             catch (IOException) { }
-        }
-
-        private GameObject Made(GameObject gameObject)
-        {
-            made.Add(gameObject);
-            return gameObject;
-        }
-
-        // On the "character" layer, with Rigidbody, CapsuleCollider and ZNetView added before the
-        // Character, whose Awake takes them.
-        private T Body<T>(string name, Vector3 feet) where T : Character
-        {
-            GameObject body = Made(new GameObject(name));
-            body.layer = LayerMask.NameToLayer("character");
-            body.transform.position = feet;
-            body.AddComponent<Rigidbody>();
-            body.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
-            body.AddComponent<ZNetView>();
-            return body.AddComponent<T>();
-        }
-
-        private static BoxCollider Child(GameObject parent, string name, int layer, Vector3 local)
-        {
-            GameObject child = new GameObject(name);
-            child.layer = layer;
-            child.transform.SetParent(parent.transform, false);
-            child.transform.localPosition = local;
-            return child.AddComponent<BoxCollider>();
         }
     }
 }

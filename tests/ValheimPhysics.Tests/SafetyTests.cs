@@ -1,6 +1,7 @@
 // The rules the jobs rest on: Safety's functions with the worked values of their comments, and the
 // failure path (a feature that throws turns itself off alone).
 using UnityEngine;
+using ValheimHost;
 using Xunit;
 
 namespace ValheimPhysics.Tests
@@ -157,7 +158,7 @@ namespace ValheimPhysics.Tests
         {
             Player player = host.Player(new Vector3(0f, 31f, 4f));
             Character lox = host.Creature(new Vector3(0f, 31f, 2f));
-            player.AttachStart(host.Saddle(lox).m_attachPoint, false, Vector3.right);
+            player.AttachStart(World.MakeSaddle(lox).m_attachPoint, false, Vector3.right);
             var setting = PhysicsPlugin.MountSlideAngle;
             // A setting gone missing makes the mount patch throw as it runs.
             PhysicsPlugin.MountSlideAngle = null;

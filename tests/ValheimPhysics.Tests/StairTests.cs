@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using ValheimHost;
 using ValheimPhysics;
 using Xunit;
 
@@ -57,7 +58,7 @@ namespace ValheimPhysics.Tests
         {
             Wake(Ladder("piece_wood_ladder", Quaternion.identity, 6, 0.4f, 1f));
             Player player = host.Player(Vector3.zero);
-            Animator animator = Model(player);
+            Animator animator = StairsScene.MakeVisual(player).GetComponent<Animator>();
             Transform visual = animator.transform;
             player.SetMoveDir(Vector3.forward);
             PluginHost.Frames(32);
@@ -169,7 +170,7 @@ namespace ValheimPhysics.Tests
         {
             BoxCollider ramp = Ramp(Wake(Ladder("piece_wood_ladder", Quaternion.identity, 6, 0.4f, 1f)));
             Player player = host.Player(new Vector3(0f, Surface(ramp, 3.2f), 3.2f));
-            Animator animator = Model(player);
+            Animator animator = StairsScene.MakeVisual(player).GetComponent<Animator>();
             PluginHost.Frames(30);
             // The left ankle is over the tread at 2.0, its toes over the nose of the one at 2.4.
             Assert.Equal(2.4f, animator.GetIKPosition(AvatarIKGoal.LeftFoot).y - 0.1f, 2);
@@ -232,25 +233,6 @@ namespace ValheimPhysics.Tests
         {
             RaycastHit hit;
             return ramp.Raycast(new Ray(new Vector3(x, 10f, z), Vector3.down), out hit, 20f) ? hit.point.y : 0f;
-        }
-
-        // The player's model: an Animator (physics-timed) with foot bones a stride apart, and the
-        // game's CharacterAnimEvent beside it.
-        private static Animator Model(Player player)
-        {
-            GameObject visual = new GameObject("Visual");
-            visual.transform.SetParent(player.transform, false);
-            Animator animator = visual.AddComponent<Animator>();
-            animator.updateMode = AnimatorUpdateMode.AnimatePhysics;
-            foreach (HumanBodyBones bone in new[] { HumanBodyBones.LeftFoot, HumanBodyBones.RightFoot })
-            {
-                Transform foot = new GameObject(bone.ToString()).transform;
-                foot.SetParent(visual.transform, false);
-                foot.localPosition = bone == HumanBodyBones.LeftFoot ? new Vector3(-0.12f, 0.1f, 0.15f) : new Vector3(0.12f, 0.1f, -0.15f);
-                animator.SetBoneTransform(bone, foot);
-            }
-            visual.AddComponent<CharacterAnimEvent>();
-            return animator;
         }
 
         private static Vector3 BaseOffset(Player player)
