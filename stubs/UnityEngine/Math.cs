@@ -340,40 +340,12 @@ namespace UnityEngine
             return m;
         }
 
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                float c00 = m11 * m22 - m12 * m21, c01 = m02 * m21 - m01 * m22, c02 = m01 * m12 - m02 * m11;
-                float c10 = m12 * m20 - m10 * m22, c11 = m00 * m22 - m02 * m20, c12 = m02 * m10 - m00 * m12;
-                float c20 = m10 * m21 - m11 * m20, c21 = m01 * m20 - m00 * m21, c22 = m00 * m11 - m01 * m10;
-                float det = m00 * c00 + m01 * c10 + m02 * c20;
-                float k = det == 0f ? 0f : 1f / det;
-                Matrix4x4 i;
-                i.m00 = c00 * k; i.m01 = c01 * k; i.m02 = c02 * k;
-                i.m10 = c10 * k; i.m11 = c11 * k; i.m12 = c12 * k;
-                i.m20 = c20 * k; i.m21 = c21 * k; i.m22 = c22 * k;
-                i.m03 = -(i.m00 * m03 + i.m01 * m13 + i.m02 * m23);
-                i.m13 = -(i.m10 * m03 + i.m11 * m13 + i.m12 * m23);
-                i.m23 = -(i.m20 * m03 + i.m21 * m13 + i.m22 * m23);
-                return i;
-            }
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p)
         {
             return new Vector3(
                 m00 * p.x + m01 * p.y + m02 * p.z + m03,
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        }
-
-        public Vector3 MultiplyVector(Vector3 v)
-        {
-            return new Vector3(
-                m00 * v.x + m01 * v.y + m02 * v.z,
-                m10 * v.x + m11 * v.y + m12 * v.z,
-                m20 * v.x + m21 * v.y + m22 * v.z);
         }
     }
 
