@@ -24,6 +24,7 @@ namespace ValheimHost
                 + ", ClimbSpeed=" + MotionSettings.ClimbSpeed.Value + ", HangSpeed=" + MotionSettings.HangSpeed.Value
                 + ", MountAnimSpeed=" + MotionSettings.MountSlow.Value);
             World.MakeGround(Vector3.zero);
+            ZoneSystem.instance.m_waterLevel = -10f;   // dry land: the sea lies below the ground
             player = World.MakePlayer(new Vector3(0f, 0f, -8f));
             MakeRig(player).gameObject.AddComponent<RidingClip>();
             Character lox = MakeMount("Lox", new Vector3(-6f, 0f, 0f), 3.6f, 0.9f);
@@ -127,8 +128,9 @@ namespace ValheimHost
             Dismount clip = state.Field("lowClip").GetValue<Dismount>();
             bool ground = state.Field("groundReady").GetValue<bool>();
             Animator anim = mount.m_visual.GetComponent<Animator>();
+            bool lox = state.Field("loxReady").GetValue<bool>();
             Console.WriteLine("B13 dismount: " + (!ground ? "standing up where the game set him down"
-                : "to the ground, clip " + (clip != null ? "\"" + clip.Name + "\"" : "built-in")) + ", mount animator speed "
+                : "to the ground, clip " + (lox ? "LoxDismount" : clip != null ? "\"" + clip.Name + "\"" : "built-in")) + ", mount animator speed "
                 + anim.speed.ToString("0.00"));
             int frame = 0;
             for (; state.Field("t").GetValue<float>() >= 0f && frame < 250; frame++)
@@ -228,12 +230,12 @@ namespace ValheimHost
         /// The game's riding animation, which the stand-in Animator does not play: each frame,
         /// attached, the hips sit down on the seat with the thighs forward; on foot, the rest pose.
         /// </summary>
-        private sealed class RidingClip : MonoBehaviour
+        internal sealed class RidingClip : MonoBehaviour
         {
             private void Update()
             {
                 Animator anim = GetComponent<Animator>();
-                bool seated = player.IsAttached();
+                bool seated = GetComponentInParent<Player>().IsAttached();
                 anim.GetBoneTransform(HumanBodyBones.Hips).localPosition = new Vector3(0f, seated ? 0.25f : 0.95f, 0f);
                 foreach (HumanBodyBones bone in new[] { HumanBodyBones.RightUpperLeg, HumanBodyBones.LeftUpperLeg })
                     anim.GetBoneTransform(bone).localRotation = Quaternion.Euler(seated ? -80f : 0f, 0f, 0f);

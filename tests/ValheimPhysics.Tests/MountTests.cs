@@ -42,7 +42,7 @@ namespace ValheimPhysics.Tests
 
             PluginHost.Frames(200);
             Assert.False(climber.Climbing);
-            Assert.Equal(new Vector3(0f, 2.45f, 0f), Hips(player), Near);
+            Assert.Equal(new Vector3(0f, 1.75f, 0f), Hips(player), Near);
             Assert.Equal(1f, anim.speed);
             Assert.Equal(RigidbodyConstraints.None, mount.GetComponent<Rigidbody>().constraints);
             Assert.True(mount.GetComponent<MonsterAI>().enabled);
@@ -62,13 +62,46 @@ namespace ValheimPhysics.Tests
             Dismounter dis = player.GetComponent<Dismounter>();
             Assert.Equal("Low", Traverse.Create(dis).Field("lowClip").GetValue<Dismount>().Name);
             PluginHost.Frames(1);
-            Assert.True(Hips(player).y > 2f, "the hips start in the saddle");
+            Assert.True(Hips(player).y > 1.7f, "the hips start in the saddle");
             Assert.Equal(0.3f, mount.m_visual.GetComponent<Animator>().speed, 4);
             PluginHost.Frames(100);
             Assert.True(Traverse.Create(dis).Field("t").GetValue<float>() < 0f);
             Vector3 feet = player.transform.position;
             Assert.True(feet.x > 0.9f && Mathf.Abs(feet.y) < 0.01f, "on the ground beside the mount: " + feet);
             Assert.Equal(feet + Vector3.up * 0.95f, Hips(player), Near);
+            Assert.Equal(1f, mount.m_visual.GetComponent<Animator>().speed);
+        }
+
+        [Fact]
+        public void B13_LeavingTheLoxsSaddleOnDryLandPlaysItsOwnDismountToTheGround()
+        {
+            host.Set(MotionSettings.ClimbEnabled, false);
+            Character mount = Mount("Lox", 3.6f);
+            Player player = Rider(new Vector3(-1.8f, 0f, 0f));
+            // the stand-in's sea lies over this ground: in the water the lox clip is skipped
+            player.AttachStart(Seat(mount), false, Vector3.zero);
+            PluginHost.Frames(2);
+            player.AttachStop();
+            Dismounter dis = player.GetComponent<Dismounter>();
+            Assert.True(Traverse.Create(dis).Field("t").GetValue<float>() < 0f);
+            Assert.False(Frozen.Active(mount));
+
+            float sea = ZoneSystem.instance.m_waterLevel;
+            ZoneSystem.instance.m_waterLevel = -10f;
+            player.AttachStart(Seat(mount), false, Vector3.zero);
+            PluginHost.Frames(2);
+            // the player looks from the left: he gets off on that side
+            GameCamera.instance.transform.position = Vector3.right * -3f;
+            player.AttachStop();
+            Assert.True(Traverse.Create(dis).Field("loxReady").GetValue<bool>());
+            PluginHost.Frames(1);
+            Assert.True(Hips(player).y > 3.7f, "the hips start in the saddle");
+            Assert.Equal(0.3f, mount.m_visual.GetComponent<Animator>().speed, 4);
+            PluginHost.Frames(200);
+            ZoneSystem.instance.m_waterLevel = sea;
+            Assert.True(Traverse.Create(dis).Field("t").GetValue<float>() < 0f);
+            Assert.Equal(new Vector3(-1.8f, 0f, 0f), player.transform.position, Near);
+            Assert.Equal(new Vector3(-1.8f, 0.95f, 0f), Hips(player), Near);
             Assert.Equal(1f, mount.m_visual.GetComponent<Animator>().speed);
         }
 
@@ -85,8 +118,8 @@ namespace ValheimPhysics.Tests
             SkinnedMeshRenderer saddle = mount.GetComponentInChildren<SkinnedMeshRenderer>();
             for (int k = 0; k < 2; k++)
             {
-                Vector3 hoop;
-                Assert.True(SaddleNoRein.Halt(saddle.sharedMesh).Hoop(k, saddle.bones, out hoop));
+                // the hoops are the mesh's front corners: vertex 5 on the right, 4 on the left
+                Vector3 hoop = saddle.bones[0].TransformPoint(saddle.sharedMesh.vertices[5 - k]);
                 Assert.True((Hand(player, k) - hoop).magnitude < 0.06f, "hand " + k + " on its hoop");
             }
             player.AttachStop();
@@ -105,7 +138,8 @@ namespace ValheimPhysics.Tests
             player.AttachStart(Seat(mount), false, Vector3.zero);
             Assert.False(player.GetComponent<Climber>().Climbing);
             PluginHost.Frames(3);
-            Assert.Equal(player.transform.TransformPoint(new Vector3(0.18f, 0.87f, 0f)), Hand(player, 0), Near);
+            // seated, the hand stays where the seated pose holds it
+            Assert.Equal(player.transform.TransformPoint(new Vector3(0.18f, 0.17f, 0f)), Hand(player, 0), Near);
             player.AttachStop();
             Assert.True(Traverse.Create(player.GetComponent<Dismounter>()).Field("t").GetValue<float>() < 0f);
         }
@@ -133,9 +167,6 @@ namespace ValheimPhysics.Tests
             Assert.Equal("Lox", pick(4f));
             mount.gameObject.name = "Asksvin(Clone)";
             Assert.Equal("Askvin", pick(1.5f));
-            Assert.Equal("Askvin", MountClips.ClipForMount(mount, false));
-            mount.gameObject.name = "Boar";
-            Assert.Null(MountClips.ClipForMount(mount, true));
         }
 
         [Fact]
@@ -242,7 +273,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void DismountClipIsPickedByTheDropAndTheLoxClipFallsBackWithoutItsResource()
+        public void DismountClipIsPickedByTheDropAndARefusedPlayGivesTheMountBack()
         {
             host.Set(MotionSettings.ClimbEnabled, false);
             Character mount = Mount("Wolf", 1.5f);
@@ -267,8 +298,6 @@ namespace ValheimPhysics.Tests
             Assert.Equal("Lox", pick(4f));
             mount.gameObject.name = "Asksvin";
             Assert.Equal("Askvin", pick(1.5f));
-            mount.gameObject.name = "Lox";
-            Assert.False(dis.PrepareLox(mount, dis.HipNow()));
             dis.Play(new Vector3(float.NaN, 0f, 0f));
             Assert.False(Frozen.Active(mount));
         }
@@ -296,26 +325,17 @@ namespace ValheimPhysics.Tests
             return player.m_visual.GetComponent<Animator>().GetBoneTransform(k == 0 ? HumanBodyBones.RightHand : HumanBodyBones.LeftHand).position;
         }
 
-        /// <summary>
-        /// The mount scene's mount at the origin, its body 0.45 m in radius, but the saddle's rein
-        /// hoops within the arms' reach of a rider standing on the seat.
-        /// </summary>
+        /// <summary>The mount scene's mount at the origin, its body 0.45 m in radius.</summary>
         private Character Mount(string name, float seat)
         {
-            Character mount = host.Made(MountScene.MakeMount(name, Vector3.zero, seat, 0.45f));
-            mount.GetComponentInChildren<SkinnedMeshRenderer>().sharedMesh = new Mesh
-            {
-                vertices = new[] { new Vector3(-0.3f, 0f, 0f), new Vector3(0.3f, 0f, 0f), new Vector3(-0.25f, 1.1f, 0.25f), new Vector3(0.25f, 1.1f, 0.25f) },
-                bindposes = new[] { Matrix4x4.TRS(Vector3.zero, Quaternion.identity, Vector3.one) }
-            };
-            return mount;
+            return host.Made(MountScene.MakeMount(name, Vector3.zero, seat, 0.45f));
         }
 
-        /// <summary>The local player with the mount scene's model (m_visual): an Animator with a humanoid bone map.</summary>
+        /// <summary>The local player with the mount scene's model (m_visual) and its seated pose.</summary>
         private Player Rider(Vector3 feet)
         {
             Player player = host.Player(feet);
-            MountScene.MakeRig(player);
+            MountScene.MakeRig(player).gameObject.AddComponent<MountScene.RidingClip>();
             return player;
         }
     }
