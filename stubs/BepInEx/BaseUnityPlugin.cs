@@ -14,24 +14,19 @@ namespace BepInEx
     {
         public string GUID { get; protected set; }
         public string Name { get; protected set; }
-        public Version Version { get; protected set; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; protected set; }
-
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
     }
 

@@ -55,7 +55,7 @@ namespace BepInEx.Configuration
                 this.value = clamped;
                 EventHandler changed = SettingChanged;
                 if (changed != null) changed(this, EventArgs.Empty);
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
             }
         }
 

@@ -18,12 +18,10 @@ namespace BepInEx.Configuration
             new Dictionary<KeyValuePair<string, string>, string>();
 
         public string ConfigFilePath { get; private set; }
-        public bool SaveOnConfigSet { get; set; }
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
-            SaveOnConfigSet = true;
             if (File.Exists(configPath))
             {
                 Read();

@@ -15,8 +15,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) { Log("Info", data); }
 
-        public void LogWarning(object data) { Log("Warning", data); }
-
         public void LogError(object data) { Log("Error", data); }
 
         private void Log(string level, object data)

@@ -100,7 +100,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public int layer { get; set; }
-        public bool activeSelf { get { return active; } }
 
         public bool activeInHierarchy
         {

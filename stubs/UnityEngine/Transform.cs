@@ -18,12 +18,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get { return parentNode; }
-            set { SetParent(value, true); }
-        }
-
         public Vector3 position
         {
             get { return parentNode is null ? localPosition : parentNode.TransformPoint(localPosition); }
@@ -109,11 +103,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction)
         {
             return rotation * direction;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
         }
 
         Vector3 Unscale(Vector3 v)

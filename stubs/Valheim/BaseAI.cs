@@ -69,8 +69,6 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAlerted() { return m_alerted; }
 
-    public void SetAlerted(bool alert) { m_alerted = alert; }
-
     /// <summary>Makes where the creature stands its home: the "stay" order.</summary>
     public void SetPatrolPoint()
     {

@@ -5,12 +5,9 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    private ZNetView m_nview;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
 }
 

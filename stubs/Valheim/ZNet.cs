@@ -56,8 +56,6 @@ public class ZDO
 
     public void SetOwner(long uid) { m_owner = uid; }
 
-    public bool HasOwner() { return m_owner != 0L; }
-
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
 
     public void Set(string name, long value) { m_values[name] = value; }

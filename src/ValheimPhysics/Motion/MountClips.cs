@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ValheimPhysics.MotionData.Mount;
 
 namespace ValheimPhysics.Motion
 {
@@ -18,10 +17,7 @@ namespace ValheimPhysics.Motion
         {
             string name;
             if (!mount || !Catalogue.TryGetValue(Utils.GetPrefabName(mount.gameObject), out name)) return null;
-            // Only a name the climbs (or the dismounts) hold counts.
-            if (climb) { foreach (Climb c in Climbs.All) if (c.Name == name) return name; }
-            else { foreach (Dismount d in Dismounts.All) if (d.Name == name) return name; }
-            return null;
+            return name;
         }
     }
 }
