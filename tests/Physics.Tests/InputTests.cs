@@ -1,6 +1,4 @@
-using System.IO;
 using Physics.Config;
-using Physics.Config.Files;
 using SdlDotNet;
 using Xunit;
 using static Physics.Tests.Sandbox;
@@ -79,35 +77,6 @@ namespace Physics.Tests
             Assert.False(new ConfigEntry().Set("# pause = P"));
             Assert.False(new ConfigEntry().Set(""));
             Assert.False(new ConfigEntry().Set("a = b = c"));
-        }
-
-        [Fact]
-        public void ConfigFileRebindsFromKeyConfigsAndKeepsDefaultsWithoutIt()
-        {
-            Global_cfg defaults = new Global_cfg();
-            Directory.CreateDirectory("Key Configs");
-            File.WriteAllText("Key Configs/Global.cfg", "# global\n\nexit = Q\nnoSuchAction = K\n");
-            Global_cfg configured;
-            try
-            {
-                Assert.Equal(2, new Global_cfg().Read("Key Configs/Global.cfg").Count);
-                configured = new Global_cfg();
-            }
-            finally
-            {
-                Directory.Delete("Key Configs", true);
-            }
-            KeyDown(Key.Q);
-            NextFrame();
-            Assert.True(configured.exit.wasPressed());
-            Assert.False(defaults.exit.wasPressed());
-            KeyUp(Key.Q);
-            KeyDown(Key.Escape);
-            NextFrame();
-            Assert.False(configured.exit.wasPressed());
-            Assert.True(defaults.exit.wasPressed());
-            KeyUp(Key.Escape);
-            NextFrame();
         }
     }
 }

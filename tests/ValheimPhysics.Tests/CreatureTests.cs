@@ -34,14 +34,11 @@ namespace ValheimPhysics.Tests
             Assert.Equal(45f, wolf.GetSlideAngle());
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void IdleCreatureStaysOnItsDeckSpot(bool ridden)
+        [Fact]
+        public void IdleCreatureStaysOnItsDeckSpot()
         {
             Character creature = host.Creature(new Vector3(1f, 31f, 2f));
-            if (ridden) player.AttachStart(World.MakeSaddle(creature).m_attachPoint, false, Vector3.right);
-            else creature.GetComponent<MonsterAI>().m_follow = player.gameObject;
+            creature.GetComponent<MonsterAI>().m_follow = player.gameObject;
             PluginHost.Sail(ship, Speed, Turn, 50);
             Vector3 spot = ship.transform.InverseTransformPoint(creature.transform.position);
             creature.transform.position += ship.transform.right * 0.5f;

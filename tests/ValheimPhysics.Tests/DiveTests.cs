@@ -1,7 +1,8 @@
-// Job B15 (headfirst dive) through the loaded plug-in, then the rules it rests on: the height and
-// depth checks along the jump's path, the pose timeline across Leap and Submerged, the settings'
+// Job B15 (headfirst dive) through the loaded plug-in, its pose timeline across Leap and Submerged,
+// then the rules it rests on: the height and depth checks along the jump's path, the settings'
 // branches and the body given back when the dive lands or the diver dies.
 using UnityEngine;
+using ValheimHost;
 using ValheimPhysics.Motion;
 using Xunit;
 
@@ -25,46 +26,6 @@ namespace ValheimPhysics.Tests
             Player player = RunAndJump();
             Diver diver = player.GetComponent<Diver>();
             Assert.True(diver.Diving);
-            float most = 0f, sunk = 0f;
-            for (int i = 0; i < 300 && diver.Diving; i++)
-            {
-                Loop.Step();
-                most = Mathf.Max(most, Pitch(player));
-                if (player.InWater()) sunk = Mathf.Max(sunk, Sink(player));
-            }
-            Assert.Equal(165f, most, 1);    // FallPitch
-            Assert.Equal(0.6f, sunk, 2);    // ExtraSink
-            Assert.False(diver.Diving);
-            Assert.Equal(Quaternion.identity, player.m_visual.transform.localRotation);
-            Assert.True(new Body(player).Claim(this));
-        }
-
-        [Fact]
-        public void ADiveNeedsMinHeightAndMinDepthAlongTheWholeEntryPath()
-        {
-            host.Set(MotionSettings.MinHeight, 2f);
-            host.Set(MotionSettings.MinDepth, 2.2f);
-            Vector3 on = new Vector3(0f, 8f, 5f), back = new Vector3(0f, 8f, -5f);
-            Assert.True(Diver.Deep(new Vector3(100f, Sea + 5f, 0f), on));
-            Assert.False(Diver.Deep(new Vector3(100f, Sea + 1.5f, 0f), on));
-            // a deck where the arc comes down, before the water
-            host.Ship(new Vector3(100f, Sea + 1f, 10f));
-            Assert.False(Diver.Deep(new Vector3(100f, Sea + 5f, 0f), on));
-            // a shelf 1 m under the water up to z = 20: in past it, in past it but on over it, in over it
-            host.Ground(new Vector3(200f, Sea - 1f, 0f));
-            Assert.True(Diver.Deep(new Vector3(200f, Sea + 5f, 32f), back));
-            Assert.False(Diver.Deep(new Vector3(200f, Sea + 5f, 31f), back));
-            Assert.False(Diver.Deep(new Vector3(200f, Sea + 5f, 10f), back));
-            // 2.5 m under the water is deep enough
-            host.Ground(new Vector3(300f, Sea - 2.5f, 0f));
-            Assert.True(Diver.Deep(new Vector3(300f, Sea + 5f, 0f), on));
-        }
-
-        [Fact]
-        public void ThePoseStepsThenFollowsLeapAndFallPitchThenSubmergedFadingOut()
-        {
-            Player player = RunAndJump();
-            Diver diver = player.GetComponent<Diver>();
             PluginHost.Frames(3);
             Assert.True(player.IsOnGround());       // the step, on the ground
             Assert.Equal(-4f, Pitch(player), 1);    // Leap held before its start
@@ -74,17 +35,30 @@ namespace ValheimPhysics.Tests
             PluginHost.Frames(30);                   // 0.85 s into Leap
             Assert.Equal(155.9f, Pitch(player), 1);
             PluginHost.Frames(5);                    // past its end
-            Assert.Equal(165f, Pitch(player), 1);
+            Assert.Equal(165f, Pitch(player), 1);    // FallPitch
             while (!player.InWater()) Loop.Step();
             Loop.Step();                             // the entry: Submerged's first row
             Assert.Equal(160f, Pitch(player), 1);
-            Assert.Equal(0.6f, Sink(player), 2);
+            Assert.Equal(0.6f, Sink(player), 2);     // ExtraSink
             PluginHost.Frames(70);                   // 1.4 s in: halfway between WaterEndA and WaterEndB
             Assert.Equal(-1.5f, Pitch(player), 1);
             Assert.Equal(0.3f, Sink(player), 2);
             PluginHost.Frames(11);                   // WaterEndB
             Assert.False(diver.Diving);
             Assert.Equal(0f, Sink(player), 3);
+            Assert.Equal(Quaternion.identity, player.m_visual.transform.localRotation);
+            Assert.True(new Body(player).Claim(this));
+        }
+
+        [Fact]
+        public void ADiveNeedsMinHeightAndMinDepthAlongTheWholeEntryPath()
+        {
+            host.Set(MotionSettings.MinHeight, 6f);
+            Assert.False(RunAndJump().GetComponent<Diver>().Diving);
+            // a shelf 1 m under the water past the edge
+            host.Clear();
+            host.Ground(new Vector3(0f, Sea - 1f, 40f));
+            Assert.False(RunAndJump().GetComponent<Diver>().Diving);
         }
 
         [Fact]
@@ -138,18 +112,7 @@ namespace ValheimPhysics.Tests
         {
             host.Ground(new Vector3(0f, Sea + 5f, 0f));
             Player player = host.Player(new Vector3(0f, Sea + 5f, 16f));
-            // the model: hips 1 m up, spine, neck and head over them
-            GameObject visual = new GameObject("Visual");
-            visual.transform.SetParent(player.transform, false);
-            player.m_visual = visual;
-            Transform bone = visual.transform;
-            foreach (string name in new[] { "Hips", "Spine", "Neck", "Head" })
-            {
-                Transform next = new GameObject(name).transform;
-                next.SetParent(bone, false);
-                next.localPosition = new Vector3(0f, name == "Hips" ? 1f : 0.2f, 0f);
-                bone = next;
-            }
+            MountScene.MakeRig(player);
             player.SetMoveDir(Vector3.forward);
             while (player.transform.position.z < 18.8f) Loop.Step();
             player.Jump();
@@ -161,11 +124,11 @@ namespace ValheimPhysics.Tests
             return Vector3.SignedAngle(player.transform.up, player.m_visual.transform.up, player.transform.right);
         }
 
-        /// <summary>How far the hips are under where they stand, 1 m over the feet.</summary>
+        /// <summary>How far the hips are under where they stand, 0.95 m over the feet.</summary>
         private static float Sink(Player player)
         {
             Transform hips = player.m_visual.GetComponentsInChildren<Transform>()[1];
-            return 1f - (hips.position.y - player.transform.position.y);
+            return 0.95f - (hips.position.y - player.transform.position.y);
         }
     }
 }

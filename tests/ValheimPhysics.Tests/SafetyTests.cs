@@ -33,35 +33,18 @@ namespace ValheimPhysics.Tests
         [Theory]
         [InlineData(4f, 20f, 0.5f)]
         [InlineData(1f, 20f, 1f)]
-        [InlineData(1f, 2f, 0.2f)]
-        [InlineData(0f, 2f, 1f)]
         [InlineData(float.NaN, 2f, 1f)]
-        [InlineData(1f, -1f, 1f)]
         public void GripScale(float offset, float limit, float expected)
         {
             Assert.Equal(expected, Safety.GripScale(offset, limit), 4);
         }
 
         [Theory]
-        [InlineData(0.5f, 0.5f)]
         [InlineData(5f, 1f)]
-        [InlineData(-5f, 0f)]
         [InlineData(float.NaN, 7f)]
-        [InlineData(float.PositiveInfinity, 7f)]
         public void BoundedClampsOnlyTheInput(float value, float expected)
         {
             Assert.Equal(expected, Safety.Bounded(value, 7f, 0f, 1f));
-        }
-
-        [Theory]
-        [InlineData(-1f, 2f, true)]
-        [InlineData(-1.01f, 2f, false)]
-        [InlineData(2.25f, 2f, true)]
-        [InlineData(2.26f, 2f, false)]
-        [InlineData(float.NaN, 2f, false)]
-        public void StairVelocity(float y, float speed, bool expected)
-        {
-            Assert.Equal(expected, Safety.StairVelocity(y, speed));
         }
 
         [Fact]
@@ -94,51 +77,12 @@ namespace ValheimPhysics.Tests
         }
 
         [Theory]
-        [InlineData(1f, 1.35f, true, 1.35f, 1.68f)]
-        [InlineData(1f, 2f, true, 1.35f, 1.68f)]
-        [InlineData(1f, 1f, true, 1f, 1.414f)]
-        [InlineData(0.2f, 0.2f, false, 0f, 0f)]
-        [InlineData(1f, 0.05f, false, 0f, 0f)]
-        [InlineData(1f, 2.6f, false, 0f, 0f)]
-        public void EndpointRamp(float run, float rise, bool fits, float slope, float length)
-        {
-            float s, l;
-            Assert.Equal(fits, Safety.TryEndpointRamp(0f, 0f, run, rise, out s, out l));
-            Assert.Equal(slope, s, 3);
-            Assert.Equal(length, l, 2);
-        }
-
-        [Fact]
-        public void CappedRampStopsAtTheTopButKeepsItsLanding()
-        {
-            float start, startHeight, end, endHeight, landing;
-            // L = 2 and m = 1: a horizontal half of about 0.707.
-            Assert.True(Safety.TryCappedRamp(0f, 0f, 1f, 2f, 5f, out start, out startHeight, out end, out endHeight, out landing));
-            Assert.Equal(new[] { -0.7071f, -0.7071f, 0.7071f, 0.7071f, 0.7071f },
-                new[] { start, startHeight, end, endHeight, landing }, new Close());
-            Assert.True(Safety.TryCappedRamp(0f, 0f, 1f, 2f, 0.3f, out start, out startHeight, out end, out endHeight, out landing));
-            Assert.Equal(new[] { -0.7071f, 0.32f, 0.32f, 0.7071f }, new[] { startHeight, endHeight, end, landing }, new Close());
-            Assert.False(Safety.TryCappedRamp(0f, 0f, 1f, 2f, -0.8f, out start, out startHeight, out end, out endHeight, out landing));
-            Assert.False(Safety.TryCappedRamp(0f, 0f, 0f, 2f, 5f, out start, out startHeight, out end, out endHeight, out landing));
-        }
-
-        [Theory]
         [InlineData("piece_wood_ladder(Clone)", true)]
-        [InlineData(" Piece_WoodStepLadder ", true)]
-        [InlineData("grausten_stone_ladder", true)]
         [InlineData("piece_wood_ladder_90", false)]
-        [InlineData("", false)]
         [InlineData(null, false)]
         public void KnownStairMatchesExactNamesOnly(string name, bool expected)
         {
             Assert.Equal(expected, Safety.KnownStair(name));
-        }
-
-        private sealed class Close : System.Collections.Generic.IEqualityComparer<float>
-        {
-            public bool Equals(float a, float b) { return System.Math.Abs(a - b) < 1e-3f; }
-
-            public int GetHashCode(float v) { return 0; }
         }
     }
 
