@@ -13,13 +13,11 @@ namespace ValheimHost
         private const long OtherPeer = 7;
 
         private static Ship ship;
-        private static Rigidbody hull;
 
         internal static void Run()
         {
             World.Load();
             ship = World.MakeShip(new Vector3(0f, 31f, 0f));
-            hull = ship.GetComponent<Rigidbody>();
             Player player = World.MakePlayer(new Vector3(1.5f, 31f, 3f));
             Character lox = Make("Lox", new Vector3(0f, 0f, 3f));
             Sadle sadle = World.MakeSaddle(lox);
@@ -39,31 +37,33 @@ namespace ValheimHost
                 + wolf.GetSlideAngle().ToString("0.0") + ", the player " + player.GetSlideAngle().ToString("0.0"));
 
             // B9: once settled, a wave knocks the idle wolf (following the player) and the lox 0.5 m aside.
-            Vector3 henSpot = Local(hen.transform.position), neckSpot = Local(neck.transform.position);
-            Action other = () =>
+            Vector3 henSpot = World.Local(ship, hen.transform.position), neckSpot = World.Local(ship, neck.transform.position);
+            Func<int, bool> other = i =>
             {
                 // The other player moves his creatures with the ship.
                 Follow(hen, henSpot);
                 Follow(neck, neckSpot);
+                return false;
             };
-            Sail(50, other);
-            Vector3 wolfSpot = Local(wolf.transform.position), loxSpot = Local(lox.transform.position);
+            World.Sail(ship, Speed, Turn, 50, other);
+            Vector3 wolfSpot = World.Local(ship, wolf.transform.position), loxSpot = World.Local(ship, lox.transform.position);
             wolf.transform.position += ship.transform.right * 0.5f;
             lox.transform.position += ship.transform.right * 0.5f;
-            Sail(1, other);
+            World.Sail(ship, Speed, Turn, 1, other);
             Console.WriteLine("B9 deck hold: knocked 0.5 m aside, a frame later the wolf / ridden lox stand "
                 + Off(wolf, wolfSpot) + " / " + Off(lox, loxSpot) + " m from their deck spots");
 
             // B10 and B11: ten seconds of sailing.
             ZDO stay = boar.GetComponent<ZNetView>().GetZDO();
-            Vector3 boarStart = Local(boar.transform.position), point = stay.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
+            Vector3 boarStart = World.Local(ship, boar.transform.position), point = stay.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
             int moved = 0;
-            Sail(500, () =>
+            World.Sail(ship, Speed, Turn, 500, i =>
             {
-                other();
+                other(i);
                 Vector3 now = stay.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
                 if (now != point) moved++;
                 point = now;
+                return false;
             });
             Console.WriteLine("B10 stay aboard: after 10 s the boar (following no one, told to stay) is " + Aboard(boar) + ", "
                 + Off(boar, boarStart) + " m from its first deck spot; its stay point moved with the ship " + moved
@@ -77,16 +77,6 @@ namespace ValheimHost
             Character creature = World.MakeCreature(ship.transform.TransformPoint(spot));
             creature.name = name;
             return creature;
-        }
-
-        private static void Sail(int frames, Action each = null)
-        {
-            World.Frames(frames, i =>
-            {
-                if (each != null) each();
-                hull.linearVelocity = ship.transform.forward * Speed;
-                hull.angularVelocity = new Vector3(0f, Turn, 0f);
-            });
         }
 
         private static void Follow(Character creature, Vector3 spot)
@@ -109,17 +99,7 @@ namespace ValheimHost
 
         private static string Off(Character creature, Vector3 spot)
         {
-            return Flat(Local(creature.transform.position) - spot).magnitude.ToString("0.00");
-        }
-
-        private static Vector3 Local(Vector3 world)
-        {
-            return ship.transform.InverseTransformPoint(world);
-        }
-
-        private static Vector3 Flat(Vector3 v)
-        {
-            return new Vector3(v.x, 0f, v.z);
+            return World.Flat(World.Local(ship, creature.transform.position) - spot).magnitude.ToString("0.00");
         }
     }
 }

@@ -103,7 +103,7 @@ namespace ValheimHost
                     reins.Hoop(k, saddle.bones, out hoop);
                     Transform hand = rig.GetBoneTransform(k == 0 ? HumanBodyBones.RightHand : HumanBodyBones.LeftHand);
                     line += (k == 0 ? " right " : ", left ") + (hand.position - hoop).magnitude.ToString("0.00") + " m (hoop at "
-                        + World.V(hoop) + ")";
+                        + hoop + ")";
                 }
                 Console.WriteLine(line);
             });
@@ -120,7 +120,7 @@ namespace ValheimHost
             Traverse state = Traverse.Create(dis);
             if (state.Field("t").GetValue<float>() < 0f)
             {
-                Console.WriteLine("B13 dismount: none played; the game set him down at " + World.V(player.transform.position));
+                Console.WriteLine("B13 dismount: none played; the game set him down at " + player.transform.position);
                 World.Frames(60);
                 return;
             }

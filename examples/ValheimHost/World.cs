@@ -15,10 +15,16 @@ namespace ValheimHost
         /// </summary>
         internal static PhysicsPlugin Load()
         {
+            Open();
+            return new GameObject("BepInEx_Manager").AddComponent<PhysicsPlugin>();
+        }
+
+        /// <summary>Opens the session (ZNet) and adds the camera and the sea (ZoneSystem).</summary>
+        internal static void Open()
+        {
             new GameObject("_NetScene").AddComponent<ZNet>();
             new GameObject("_GameCamera").AddComponent<GameCamera>();
             new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-            return new GameObject("BepInEx_Manager").AddComponent<PhysicsPlugin>();
         }
 
         /// <summary>The local player, standing at feet.</summary>
@@ -89,9 +95,31 @@ namespace ValheimHost
             }
         }
 
-        internal static string V(Vector3 v)
+        /// <summary>
+        /// Frames of the host sailing the ship: each frame it keeps speed m/s along its heading,
+        /// plus heave m/s up, turning at turn rad/s. until, when given, is asked before each frame
+        /// with its number and ends the run by returning true.
+        /// </summary>
+        internal static void Sail(Ship ship, float speed, float turn, int frames, Func<int, bool> until = null, float heave = 0f)
         {
-            return string.Format("({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
+            Rigidbody hull = ship.GetComponent<Rigidbody>();
+            for (int i = 0; i < frames && (until == null || !until(i)); i++)
+            {
+                hull.linearVelocity = ship.transform.forward * speed + Vector3.up * heave;
+                hull.angularVelocity = new Vector3(0f, turn, 0f);
+                Loop.Step();
+            }
+        }
+
+        /// <summary>A world position in the ship's deck space.</summary>
+        internal static Vector3 Local(Ship ship, Vector3 world)
+        {
+            return ship.transform.InverseTransformPoint(world);
+        }
+
+        internal static Vector3 Flat(Vector3 v)
+        {
+            return new Vector3(v.x, 0f, v.z);
         }
 
         // A character's GameObject: on the "character" layer, with Rigidbody, CapsuleCollider and

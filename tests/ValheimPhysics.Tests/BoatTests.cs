@@ -28,7 +28,7 @@ namespace ValheimPhysics.Tests
             ship = host.Ship(new Vector3(0f, 31f, 0f));
             player = host.Player(new Vector3(0f, 31f, -2f));
             body = player.GetComponent<Rigidbody>();
-            PluginHost.Sail(ship, Speed, Turn, 50);
+            World.Sail(ship, Speed, Turn, 50);
         }
 
         [Fact]
@@ -64,14 +64,14 @@ namespace ValheimPhysics.Tests
         public void CarryKeepsTheDeckVelocityChangeInTheAir(float strength)
         {
             host.Set(PhysicsPlugin.Strength, strength);
-            Vector3 left = Flat(body.linearVelocity);
+            Vector3 left = World.Flat(body.linearVelocity);
             player.Jump();
-            PluginHost.Sail(ship, Speed, Turn, 20);
-            Vector3 deck = Flat(ship.GetComponent<Rigidbody>().GetPointVelocity(player.transform.position));
+            World.Sail(ship, Speed, Turn, 20);
+            Vector3 deck = World.Flat(ship.GetComponent<Rigidbody>().GetPointVelocity(player.transform.position));
             Assert.False(player.IsOnGround());
             // At Strength 1 the body keeps pace with the turning deck below it; at 0 it keeps the
             // velocity it left with (vanilla keeps none of it).
-            Assert.True((Flat(body.linearVelocity) - (strength > 0f ? deck : left)).magnitude < 0.05f);
+            Assert.True((World.Flat(body.linearVelocity) - (strength > 0f ? deck : left)).magnitude < 0.05f);
             Assert.True((deck - left).magnitude > 1f);
         }
 
@@ -79,8 +79,8 @@ namespace ValheimPhysics.Tests
         public void IdleOwnerIsPulledBackNoFasterThanTheGripLimit()
         {
             player.transform.position += ship.transform.right;
-            PluginHost.Sail(ship, Speed, Turn, 1);
-            Vector3 pull = Flat(body.linearVelocity - ship.GetComponent<Rigidbody>().GetPointVelocity(player.transform.position));
+            World.Sail(ship, Speed, Turn, 1);
+            Vector3 pull = World.Flat(body.linearVelocity - ship.GetComponent<Rigidbody>().GetPointVelocity(player.transform.position));
             // Vanilla would pull at 10 m/s; DeckGripLimit is 2.
             Assert.InRange(pull.magnitude, 1.9f, 2.01f);
         }
@@ -88,8 +88,8 @@ namespace ValheimPhysics.Tests
         [Fact]
         public void JumpFromAHeavingDeckIsAsHighAsFromStillGround()
         {
-            PluginHost.Sail(ship, Speed, Turn, 5, null, 2f);
-            float deck = Peak(() => ship.transform.InverseTransformPoint(player.transform.position).y, 2f);
+            World.Sail(ship, Speed, Turn, 5, null, 2f);
+            float deck = Peak(() => World.Local(ship, player.transform.position).y, 2f);
             host.Ground(new Vector3(200f, 35f, 0f));
             player.transform.position = new Vector3(200f, 35f, 0f);
             body.linearVelocity = Vector3.zero;
@@ -102,7 +102,7 @@ namespace ValheimPhysics.Tests
         public void CameraFollowsThePlayerInTheAirOverTheShip()
         {
             player.Jump();
-            PluginHost.Sail(ship, Speed, Turn, 10);
+            World.Sail(ship, Speed, Turn, 10);
             Vector3 exact = player.m_eye.position - player.transform.forward * GameCamera.instance.m_distance;
             Assert.True(Vector3.Distance(GameCamera.instance.transform.position, exact) < 0.001f);
         }
@@ -118,15 +118,15 @@ namespace ValheimPhysics.Tests
         public void SettingChangeClearsKeptState(string name)
         {
             player.Jump();
-            PluginHost.Sail(ship, Speed, Turn, 5);
-            Assert.True(Flat(body.linearVelocity).magnitude > 5f);
+            World.Sail(ship, Speed, Turn, 5);
+            Assert.True(World.Flat(body.linearVelocity).magnitude > 5f);
             object setting = typeof(PhysicsPlugin).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             ConfigEntry<bool> flag = setting as ConfigEntry<bool>;
             ConfigEntry<float> number = setting as ConfigEntry<float>;
             if (flag != null) { flag.Value = !flag.Value; flag.Value = !flag.Value; }
             else { float v = number.Value; number.Value = v + 0.01f; number.Value = v; }
-            PluginHost.Sail(ship, Speed, Turn, 1);
-            Assert.True(Flat(body.linearVelocity).magnitude < 0.01f);
+            World.Sail(ship, Speed, Turn, 1);
+            Assert.True(World.Flat(body.linearVelocity).magnitude < 0.01f);
         }
 
         [Fact]
@@ -164,17 +164,12 @@ namespace ValheimPhysics.Tests
         {
             float from = height(), peak = 0f;
             player.Jump();
-            PluginHost.Sail(ship, Speed, Turn, 150, i =>
+            World.Sail(ship, Speed, Turn, 150, i =>
             {
                 peak = Mathf.Max(peak, height() - from);
                 return i > 0 && player.IsOnGround();
             }, heave);
             return peak;
-        }
-
-        private static Vector3 Flat(Vector3 v)
-        {
-            return new Vector3(v.x, 0f, v.z);
         }
     }
 }

@@ -42,10 +42,10 @@ namespace ValheimPhysics.Tests
             Character creature = host.Creature(new Vector3(1f, 31f, 2f));
             if (ridden) player.AttachStart(World.MakeSaddle(creature).m_attachPoint, false, Vector3.right);
             else creature.GetComponent<MonsterAI>().m_follow = player.gameObject;
-            PluginHost.Sail(ship, Speed, Turn, 50);
+            World.Sail(ship, Speed, Turn, 50);
             Vector3 spot = ship.transform.InverseTransformPoint(creature.transform.position);
             creature.transform.position += ship.transform.right * 0.5f;
-            PluginHost.Sail(ship, Speed, Turn, 1);
+            World.Sail(ship, Speed, Turn, 1);
             Vector3 off = ship.transform.InverseTransformPoint(creature.transform.position) - spot;
             // Vanilla's spring would leave 0.4 m after one step.
             Assert.True(new Vector3(off.x, 0f, off.z).magnitude < 0.01f);
@@ -57,7 +57,7 @@ namespace ValheimPhysics.Tests
             Character boar = host.Creature(new Vector3(-1f, 31f, -3f));
             boar.GetComponent<MonsterAI>().SetPatrolPoint();
             Vector3 spot = ship.transform.InverseTransformPoint(boar.transform.position);
-            PluginHost.Sail(ship, Speed, Turn, 250);
+            World.Sail(ship, Speed, Turn, 250);
             Vector3 off = ship.transform.InverseTransformPoint(boar.transform.position) - spot;
             Assert.True(boar.InNumShipVolumes > 0 && new Vector3(off.x, 0f, off.z).magnitude < 0.01f);
             // Checked each second and renewed once more than 1 m off: never more than a second of

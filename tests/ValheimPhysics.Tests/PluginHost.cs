@@ -30,9 +30,7 @@ namespace ValheimPhysics.Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "ValheimPhysics.Tests." + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            new GameObject("_NetScene").AddComponent<ZNet>();
-            new GameObject("_GameCamera").AddComponent<GameCamera>();
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            World.Open();
             Load();
         }
 
@@ -85,22 +83,6 @@ namespace ValheimPhysics.Tests
         public static void Frames(int count, Action<int> each = null)
         {
             World.Frames(count, each);
-        }
-
-        /// <summary>
-        /// Frames of the host sailing the ship: each frame it keeps speed m/s along its heading,
-        /// plus heave m/s up, turning at turn rad/s. until, when given, is asked before each frame
-        /// with its number and ends the run by returning true.
-        /// </summary>
-        public static void Sail(Ship ship, float speed, float turn, int frames, Func<int, bool> until = null, float heave = 0f)
-        {
-            Rigidbody hull = ship.GetComponent<Rigidbody>();
-            for (int i = 0; i < frames && (until == null || !until(i)); i++)
-            {
-                hull.linearVelocity = ship.transform.forward * speed + Vector3.up * heave;
-                hull.angularVelocity = new Vector3(0f, turn, 0f);
-                Loop.Step();
-            }
         }
 
         public void Clear()
