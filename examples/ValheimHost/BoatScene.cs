@@ -74,20 +74,20 @@ namespace ValheimHost
 
             // B4: a jump while the deck heaves up at 2 m/s, then one on still ground.
             World.Sail(ship, Speed, Turn, 5, null, Heave);
-            float deckPeak = JumpPeak(player, () => World.Local(ship, player.transform.position).y, Heave);
+            float deckPeak = JumpPeak(ship, player, () => World.Local(ship, player.transform.position).y, Heave);
             string creature = "the tamed creature following him: " + (wolf.InNumShipVolumes > 0 ? "aboard" : "overboard")
                 + ", at " + World.Local(ship, wolf.transform.position) + " in deck space";
             player.transform.position = new Vector3(200f, 35f, 0f);
             body.linearVelocity = Vector3.zero;
             World.Frames(10);
-            float groundPeak = JumpPeak(player, () => player.transform.position.y - 35f, 0f);
+            float groundPeak = JumpPeak(ship, player, () => player.transform.position.y - 35f, 0f);
             Console.WriteLine("B4 deck jump: peak " + deckPeak.ToString("0.00") + " m over a deck heaving up at "
                 + Heave.ToString("0.00") + " m/s; " + groundPeak.ToString("0.00") + " m over still ground");
             Console.WriteLine(creature);
         }
 
-        // The highest height jumped, up to landing again, the deck heaving up at heave m/s.
-        private static float JumpPeak(Player player, Func<float> height, float heave)
+        // The highest height jumped, up to landing again, the ship sailing and its deck heaving up at heave m/s.
+        internal static float JumpPeak(Ship ship, Player player, Func<float> height, float heave)
         {
             float from = height(), peak = 0f;
             player.Jump();

@@ -89,12 +89,12 @@ namespace ValheimPhysics.Tests
         public void JumpFromAHeavingDeckIsAsHighAsFromStillGround()
         {
             World.Sail(ship, Speed, Turn, 5, null, 2f);
-            float deck = Peak(() => World.Local(ship, player.transform.position).y, 2f);
+            float deck = BoatScene.JumpPeak(ship, player, () => World.Local(ship, player.transform.position).y, 2f);
             host.Ground(new Vector3(200f, 35f, 0f));
             player.transform.position = new Vector3(200f, 35f, 0f);
             body.linearVelocity = Vector3.zero;
             PluginHost.Frames(5);
-            float ground = Peak(() => player.transform.position.y - 35f, 0f);
+            float ground = BoatScene.JumpPeak(ship, player, () => player.transform.position.y - 35f, 0f);
             Assert.InRange(deck, ground - 0.05f, ground + 0.05f);
         }
 
@@ -157,19 +157,6 @@ namespace ValheimPhysics.Tests
             try { action(); }
             finally { Console.SetOut(console); }
             return text.ToString();
-        }
-
-        // The highest height over its start, jumping until back on the ground.
-        private float Peak(Func<float> height, float heave)
-        {
-            float from = height(), peak = 0f;
-            player.Jump();
-            World.Sail(ship, Speed, Turn, 150, i =>
-            {
-                peak = Mathf.Max(peak, height() - from);
-                return i > 0 && player.IsOnGround();
-            }, heave);
-            return peak;
         }
     }
 }
