@@ -76,9 +76,12 @@ namespace Physics
             {
                 DrawWorld();
 
-                // Converts elapsed milliseconds into owed updates; at 150 ups one update is due
-                // every 6.67 ms, so 20 ms adds 3.0.
-                updateSum += ((float)(TickCount - lastUpdate)) / (1000f / target_ups);
+                // Converts the milliseconds since the last frame into owed updates; at 150 ups one
+                // update is due every 6.67 ms, so 20 ms adds 3.0.
+                long now = TickCount;
+                updateSum += ((float)(now - lastUpdate)) / (1000f / target_ups);
+                lastUpdate = now;
+                int updatesRun = (int)updateSum;
 
                 for (int i = 0; i < (int)updateSum; i++)
                 {
@@ -109,7 +112,7 @@ namespace Physics
                 rollingRunTime = RollingAverage(rollingRunTime, lastRunTook);
                 // Estimates time spent outside update and draw by subtracting their averages from
                 // the loop average.
-                rollingOtherTime = rollingRunTime - rollingUpdateTime*updateSum - rollingDrawTime;
+                rollingOtherTime = rollingRunTime - rollingUpdateTime*updatesRun - rollingDrawTime;
             }
         }
         private static float updateSum = 0;
@@ -220,9 +223,9 @@ namespace Physics
 
         static void Update()
         {
-            // Step scale is elapsed milliseconds divided by 8, so 8 ms since the last update gives
-            // 1.0.
-            float T = (float)(TickCount - lastUpdate) / 8; 
+            // Every update advances the world by one update interval in units of 8 ms, so at 150
+            // ups each step is 6.67 / 8 = 0.83.
+            float T = 1000f / target_ups / 8; 
 
             // SDL events are polled inside each update, so with no updates owed in a frame the
             // quit event waits.
@@ -232,10 +235,6 @@ namespace Physics
                 States[i].Update(T);
             }
             States[States.Count - 1].Update(T,true); //updating the top state
-
-            // Set after the states update, so the next step measures from here; the loop in Run
-            // also reads lastUpdate to size updateSum.
-            lastUpdate = TickCount;
         }
 
 

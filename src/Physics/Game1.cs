@@ -62,6 +62,7 @@ namespace Physics
             groundvectors =new List<Vector3>();
             gt = new GameTime();
             
+            if (theworld != null) theworld.renderTarget.Dispose();
             theworld=new world(graphics.GraphicsDevice);
 
             anode = new node();
@@ -90,6 +91,7 @@ namespace Physics
                 foreach (var meshpart in mesh.MeshParts) { meshpart.Effect = effect; }
             }
             //Generate debug texture arrays
+            if (nodetexs != null) foreach (Texture2D old in nodetexs) old.Dispose();
             nodetexs=new List<Texture2D>();
             Color tempcolor=new Color();
             tempcolor=zektar.utilz.randomColor();
@@ -163,9 +165,7 @@ namespace Physics
         {
             device.BlendState = BlendState.Opaque;
             device.DepthStencilState = DepthStencilState.Default;
-            var rs = new RasterizerState();
-            rs.CullMode = CullMode.CullCounterClockwiseFace;
-            device.RasterizerState = rs;
+            device.RasterizerState = RasterizerState.CullCounterClockwise;
 
             device.SetRenderTarget(theworld.renderTarget);
             device.Clear(ClearOptions.Target | ClearOptions.DepthBuffer, Color.Black, 1.0f, 0);
@@ -225,9 +225,8 @@ namespace Physics
 
                 pass.Apply();
                 device.SetVertexBuffer(theworld.groundvb);
-                // The ground buffer holds six vertices; drawing them as a strip uses only the
-                // first few.
-                device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 16);
+                // The ground buffer holds six vertices, two separate triangles.
+                device.DrawPrimitives(PrimitiveType.TriangleList, 0, 2);
             }
 
 

@@ -29,9 +29,9 @@ namespace Physics
                 // pixel or less, where division by d squared would explode.
                 if (d > .5f || d < -.5f) //so when they are inside them they dont do something messed up
                 {
-                    // Dividing by d twice both normalizes the direction and applies 1/d; at d 10,
-                    // mass 1, the force is 0.1.
-                    E.ApplyForce((Position - E.Position) / d / d * E.Mass*10);
+                    // Dividing by d three times both normalizes the direction and applies 1/d
+                    // squared; at d 10, mass 1, the force is 0.1.
+                    E.ApplyForce((Position - E.Position) / d / d / d * E.Mass*10);
                 }
             }
         }

@@ -15,6 +15,7 @@ namespace Physics
         public MouseAccel(Vector2 fromPosition)
         {
             from = fromPosition.Clone();
+            to = fromPosition.Clone();
         }
         public void UpdateTo(Vector2 toPosition)
         {
@@ -25,7 +26,7 @@ namespace Physics
 
         public void ApplyEffect(Entities.Physics.PhysicsE E)
         {
-            // to stays null until UpdateTo is called, so applying before then fails.
+            // to equals from until UpdateTo is called, so applying before then pushes nothing.
             if (E.affectedby.MouseAccel && !E.affectedby.Ignored(this))
             {
                 Vector2 change = this.to - this.from;

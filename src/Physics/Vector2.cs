@@ -12,14 +12,14 @@ namespace Physics
         public float X, Y;
 
         /// <summary>
-        /// Only the case where both X and Y are negative is moved into the opposite half-plane by
-        /// adding pi; other quadrants keep the raw Atan result. X of zero divides by zero.
+        /// A negative X is moved into the opposite half-plane by adding pi; a positive X keeps the
+        /// raw Atan result. X of zero divides by zero.
         /// </summary>
         public float Angel
         {
             get
             {
-                if (this.X < 0 && this.Y < 0)
+                if (this.X < 0)
                 {
                     return (float)(Math.Atan(this.Y / this.X) + Math.PI);
                 }

@@ -47,9 +47,8 @@ namespace Physics
 
         private void setupgroundvertices(GraphicsDevice device)
         {
-            // This points along X, not up out of the Y=0 plane, so any lighting from it follows
-            // that direction.
-            var normal = new Vector3(1, 0, 0);
+            // The ground lies in the Y=0 plane, so its normal points straight up.
+            var normal = new Vector3(0, 1, 0);
             List<VertexPositionNormalTexture> vertices = new List<VertexPositionNormalTexture>();
             // Two triangles forming a 200 by 200 square centred on the origin at Y=0, which
             // matches the -100..100 node placement.

@@ -46,6 +46,7 @@ namespace Physics.Tests
             v.Rotate((float)Math.PI / 2);
             AssertVector(0, -1, v);
             AssertVector(0, 1, new Vector2(1, 0).Perp);
+            Assert.Equal(Math.PI * 3 / 4, new Vector2(-1, 1).Angel, 3);
         }
 
         [Fact]
@@ -87,6 +88,15 @@ namespace Physics.Tests
             CollisionHandler.HandleCollisionAt(square, ball, 0);
             AssertVector(0, -1.2f, ball.Velocity);
             AssertVector(250, 180, ball.Position);
+
+            // too fast to touch the edge at the end of the step: a sub-step meets it on the way
+            CollisionHandler.subDivideOnSpeed = true;
+            ball.Position = new Vector2(250, 150);
+            ball.Velocity = new Vector2(0, 200);
+            CollisionHandler.HandleCollisionAt(ball, square, 1);
+            CollisionHandler.subDivideOnSpeed = false;
+            AssertVector(0, -120, ball.Velocity);
+            AssertVector(250, 180, ball.Position);
         }
 
         [Fact]
@@ -103,6 +113,15 @@ namespace Physics.Tests
             CollisionHandler.HandleScreenCollisionAt(ball, 0);
             AssertVector(1.2f, -1, ball.Velocity);
             AssertVector(20, 590, ball.Position);
+
+            // a spinning bar past the right edge: its corner moves with the spin
+            EPolygon bar = new EPolygon(new[] { new Vector2(760, 280), new Vector2(820, 280), new Vector2(820, 300), new Vector2(760, 300) }, Color.Blue);
+            bar.ApplyImpulse(new Vector2(1, 0), new Vector2(790, 280)); // spin -1
+            bar.ApplyImpulse(new Vector2(1, 0));
+            AssertVector(2, 0, bar.Velocity);
+            AssertVector(12, 30, bar.GetVelocityOfPoint(new Vector2(820, 280)));
+            CollisionHandler.HandleScreenCollisionAt(bar, 0);
+            AssertVector(2 - 1.6f * 12 / 1.1f, 0, bar.Velocity);
         }
     }
 }

@@ -74,6 +74,10 @@ namespace Physics.Tests
             Place(black, 250, 450);
             Frames(1);
             Assert.True(Near(Color.Black, Pixel((int)black.Position.X, (int)black.Position.Y)));
+            Place(black, 250, 450);
+            Call("UpdateWorld"); // two updates owed in one frame each take a whole step
+            Call("UpdateWorld");
+            Assert.Equal(0.1f, black.Velocity.Y, 3);
             Assert.InRange(DropUntilBounce(black, 250, 450), 560, 590); // floor, snapped back to 580
             Assert.InRange(DropUntilBounce(black, 500, 60), 100, 140);  // grey ball, top at 150
             Assert.InRange(DropUntilBounce(black, 700, 400), 450, 530); // player, top at 540
@@ -244,6 +248,11 @@ namespace Physics.Tests
             Button(MouseButton.MiddleButton, false);
             Frames(2);
             Assert.True(black.Velocity.X > 0); // gravity well
+            Ball probe = new Ball(new Vector2(100, 100));
+            new GravityWell(new Vector2(110, 100)).ApplyEffect(probe);
+            new MouseAccel(new Vector2(0, 0)).ApplyEffect(probe); // a push not yet dragged
+            probe.Update(1);
+            Assert.Equal(0.1f, probe.Velocity.X, 4); // 10 times mass over distance squared
 
             Place(black, 300, 300);
             Button(MouseButton.PrimaryButton, true);
@@ -320,6 +329,15 @@ namespace Physics.Tests
             Assert.Contains("Collisions set to check future collisions", Output(() => Tap(Key.H)));
             Assert.True(CollisionHandler.futureCollisions);
             Assert.Contains("Collisions set to check current collisions", Output(() => Tap(Key.H)));
+
+            // however fast frames are drawn, the loop runs target_ups updates a second
+            Set(typeof(Game), "updateCount", 0); // the frames above counted too
+            Thread run = new Thread(() => Call("Run"));
+            run.Start();
+            Thread.Sleep(1300);
+            Quit();
+            Assert.True(run.Join(5000));
+            Assert.InRange(Game.getUPS, 100, 135);
         }
 
         static bool RunEnds()

@@ -30,6 +30,7 @@ namespace Physics.Tests
             Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "dummy");
             Directory.SetCurrentDirectory(Path.GetDirectoryName(new Uri(typeof(Game).Assembly.CodeBase).LocalPath));
             Call("Initalize");
+            Set(game, "target_ups", 125); // each update then steps the world by 1
             Frames(1);
         }
 
@@ -51,14 +52,12 @@ namespace Physics.Tests
         }
 
         /// <summary>
-        /// One update (input, events, states) and one draw, each update 8 ms after the last, so the
-        /// step is 1.
+        /// One update (input, events, states) and one draw.
         /// </summary>
         public static void Frames(int count)
         {
             for (int i = 0; i < count; i++)
             {
-                Set(game, "lastUpdate", Game.TickCount - 8);
                 Call("UpdateWorld");
                 Call("DrawWorld");
             }

@@ -42,8 +42,10 @@ namespace Physics.Entities
         {
             if (cfg.addPoint())
             {
-                // A click pushes a fixed point; the trailing cursor point is then pushed on top of
-                // it below.
+                // A click fixes the trailing point at the mouse; a new trailing cursor point is then
+                // pushed on top of it below.
+                removePoint();
+                addPoint(new Vector2(Mouse.MousePosition));
                 addPoint(new Vector2(Mouse.MousePosition));
                 UpdateCurrentPoly();
             }

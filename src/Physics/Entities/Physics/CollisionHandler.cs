@@ -94,7 +94,7 @@ namespace Physics.Entities.Physics {
 				// gives 3 checks at 1/3, 2/3 and 3/3 of the step.
 				int splits = (int)((Ball.Position - Ball.PositionAt(timeStep)).Length / Ball.Radius + 1);
 				for (int i = 1; i <= splits; i++) {
-					HandleStaticCollisionAt(Ball, GetInfoAt(Ball, Poly, timeStep), timeStep * i / splits);
+					HandleStaticCollisionAt(Ball, GetInfoAt(Ball, Poly, timeStep * i / splits), timeStep * i / splits);
 				}
 			} else
 				HandleStaticCollisionAt(Ball, GetInfoAt(Ball, Poly, timeStep), timeStep);
@@ -294,13 +294,13 @@ namespace Physics.Entities.Physics {
 			float CoR = Poly.CoR;
 			Vector2 Pn = Info.Normal;
 			Vector2 r = Info.Point - PolyPos;
-			Vector2 u = PolyVel + Poly.RVelocity * r;
+			Vector2 u = PolyVel - Poly.RVelocity * r.Perp;
 
 			float Vj = -(1 + CoR) * u.Dot(Pn);
 			// Impulse denominator: the linear term plus the angular term for a single body against
 			// an immovable surface.
 			float toPoly = Pn.Dot(Pn) * (1 / m);
-			float torotation = r.Dot(Pn) * r.Dot(Pn) / Poly.RMass;
+			float torotation = r.Perp.Dot(Pn) * r.Perp.Dot(Pn) / Poly.RMass;
 			float j = Vj / (toPoly + torotation);
 
 			// Don't change rotational velocity

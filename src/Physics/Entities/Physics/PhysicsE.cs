@@ -65,7 +65,7 @@ namespace Physics.Entities.Physics {
 		}
 
 		public void ApplyImpulse(Vector2 Impulse) {
-			ApplyForce(Impulse, Position);
+			ApplyImpulse(Impulse, Position);
 		}
 
 		// Used for collisions, just doesn't take mass into consideration, save a calculation.
@@ -79,7 +79,7 @@ namespace Physics.Entities.Physics {
 		}
 
 		public Vector2 GetVelocityOfPoint(Vector2 ScreenPoint) {
-			return Velo + (ScreenPoint - Position) * RVelocity;
+			return Velo - (ScreenPoint - Position).Perp * RVelocity;
 		}
 
 		// Equations of motion
