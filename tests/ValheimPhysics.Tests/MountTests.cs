@@ -192,6 +192,23 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
+        public void AClimbOntoTheShoulderKeepsTheOuterFootWhereItStoodEvenWhenItsFirstFrameIsLate()
+        {
+            host.Set(MotionSettings.ClimbSpeed, 3f); // the first posed frame is at t 0.06
+            Character moose = Mount("Moose", 3f);
+            GameObject hide = new GameObject("Hide");
+            hide.transform.SetParent(moose.transform, false);
+            hide.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { vertices = new[] { new Vector3(0.7f, 1.2f, 0.5f) } };
+            Player player = Rider(new Vector3(1.8f, 0f, 0f));
+            player.AttachStart(Seat(moose), false, Vector3.zero);
+            Assert.True(Traverse.Create(player.GetComponent<Climber>()).Field("stepsOnBody").GetValue<bool>());
+            PluginHost.Frames(3);
+            // the moose climb leads with the right foot: the left one stays on the ground
+            Vector3 outer = player.m_visual.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftFoot).position;
+            Assert.True(outer.x > 1.5f && outer.y < 0.1f, "the outer foot on the ground where it stood: " + outer);
+        }
+
+        [Fact]
         public void FootholdAndStirrupStandOutsideTheBodyAndFootOnBodyTakesTheOutermostVertex()
         {
             Character mount = Mount("Wolf", 2.2f);

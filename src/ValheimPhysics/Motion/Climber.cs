@@ -159,6 +159,7 @@ namespace ValheimPhysics.Motion
                 }
             }
             stepsOnBody = false;
+            outerFoot0 = Vector3.zero;
             // These climbs lead with the other leg, so the near and far legs and the key limbs
             // swap in Sample and Pose.
             swapLegs = sub.Name == "Shoulder" || sub.Name == "Moose" || sub.Name == "Askvin";
@@ -784,8 +785,9 @@ namespace ValheimPhysics.Motion
                        (Vector3.up + body.visual.forward * 0.4f).normalized);
                 FootStraight(far - 2, come);
                 OrientFoot(far - 2, Vector3.up, -transform.right * s, come * fwd);
-                // The outer foot stays where it stood, on the ground.
-                if (t < 0.05f) outerFoot0 = L(body.segChild[near]);
+                // The outer foot stays where it stood, on the ground. It is read in the opening
+                // frames, or on the first posed frame when that comes later.
+                if (t < 0.05f || outerFoot0 == Vector3.zero) outerFoot0 = L(body.segChild[near]);
                 float across = (1f - Body.Smooth(StartAt, StartAt + 0.3f, t)) * f;
                 FootAt(near - 2, transform.TransformPoint(
                     new Vector3(outerFoot0.x, ground.y, outerFoot0.z)), across);
