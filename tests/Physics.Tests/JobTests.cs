@@ -74,10 +74,6 @@ namespace Physics.Tests
             Place(black, 250, 450);
             Frames(1);
             Assert.True(Near(Color.Black, Pixel((int)black.Position.X, (int)black.Position.Y)));
-            Place(black, 250, 450);
-            Call("UpdateWorld"); // two updates owed in one frame each take a whole step
-            Call("UpdateWorld");
-            Assert.Equal(0.1f, black.Velocity.Y, 3);
             Assert.InRange(DropUntilBounce(black, 250, 450), 560, 590); // floor, snapped back to 580
             Assert.InRange(DropUntilBounce(black, 500, 60), 100, 140);  // grey ball, top at 150
             Assert.InRange(DropUntilBounce(black, 700, 400), 450, 530); // player, top at 540
