@@ -83,14 +83,14 @@ namespace Physics
                 lastUpdate = now;
                 int updatesRun = (int)updateSum;
 
-                for (int i = 0; i < (int)updateSum; i++)
+                for (int i = 0; i < updatesRun; i++)
                 {
                     UpdateWorld();
                 }
 
                 // Keeps only the fractional part, so partial updates carry over to the next frame
                 // instead of being lost.
-                updateSum -= (int)updateSum;
+                updateSum -= updatesRun;
 
                 // Once a second the counters are published as ups and fps and reset.
                 if (TickCount - lastSecond >= 1000)
