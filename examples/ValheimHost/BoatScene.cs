@@ -1,6 +1,6 @@
 // The "boat" scene: a ship sailing at 6 m/s and turning at 0.5 rad/s, the player and a tamed
-// creature aboard. The player jumps off the deck (B2 carry, B5 camera), stands idle while a wave
-// knocks him aside (B3 grip), then jumps from a heaving deck and from still ground (B4).
+// creature aboard. The player jumps off the deck (carry, camera), stands idle while a wave
+// knocks him aside (grip), then jumps from a heaving deck and from still ground.
 using System;
 using UnityEngine;
 
@@ -25,7 +25,7 @@ namespace ValheimHost
             Rigidbody body = player.GetComponent<Rigidbody>();
             World.Sail(ship, Speed, Turn, 50);
 
-            // B2 and B5: a jump off the turning deck, watched until the player is back on his feet.
+            // A jump off the turning deck, watched until the player is back on his feet.
             Vector3 start = World.Local(ship, player.transform.position), left = body.linearVelocity;
             float deckLag = CameraLag(player), cameraLag = 0f, air = 0f;
             Vector3 midBody = Vector3.zero, midDeck = Vector3.zero;
@@ -43,12 +43,12 @@ namespace ValheimHost
                 return false;
             });
             Vector3 landed = World.Local(ship, player.transform.position);
-            Console.WriteLine("B2 carry: left the deck at " + World.Flat(left) + " m/s; 0.4 s later the body moves "
+            Console.WriteLine("Carry: left the deck at " + World.Flat(left) + " m/s; 0.4 s later the body moves "
                 + midBody + ", the deck below it " + midDeck);
-            Console.WriteLine("B2 carry: " + (player.GetStandingOnShip() == ship ? "landed on the deck " : "missed the deck, ")
+            Console.WriteLine("Carry: " + (player.GetStandingOnShip() == ship ? "landed on the deck " : "missed the deck, ")
                 + World.Flat(landed - start).magnitude.ToString("0.00") + " m from the take-off spot (deck space), after "
                 + air.ToString("0.00") + " s in the air");
-            Console.WriteLine("B5 camera: lags the player by " + deckLag.ToString("0.00")
+            Console.WriteLine("Camera: lags the player by " + deckLag.ToString("0.00")
                 + " m standing on the deck, at most " + cameraLag.ToString("0.00") + " m in the air over the ship");
             if (player.GetStandingOnShip() != ship)
             {
@@ -58,7 +58,7 @@ namespace ValheimHost
                 World.Sail(ship, Speed, Turn, 10);
             }
 
-            // B3: idle on the deck, a wave knocks the player 1 m aside; the spring pulls him back.
+            // Idle on the deck, a wave knocks the player 1 m aside; the spring pulls him back.
             World.Sail(ship, Speed, Turn, 25);
             Vector3 spot = World.Local(ship, player.transform.position);
             player.transform.position += ship.transform.right;
@@ -68,11 +68,11 @@ namespace ValheimHost
                 if (i > 0) pull = Mathf.Max(pull, World.Flat(body.linearVelocity - hull.GetPointVelocity(player.transform.position)).magnitude);
                 return false;
             });
-            Console.WriteLine("B3 grip: knocked 1 m off his deck spot, pulled back at most " + pull.ToString("0.00")
+            Console.WriteLine("Grip: knocked 1 m off his deck spot, pulled back at most " + pull.ToString("0.00")
                 + " m/s; after 1 s he stands " + World.Flat(World.Local(ship, player.transform.position) - spot).magnitude.ToString("0.00")
                 + " m from it");
 
-            // B4: a jump while the deck heaves up at 2 m/s, then one on still ground.
+            // A jump while the deck heaves up at 2 m/s, then one on still ground.
             World.Sail(ship, Speed, Turn, 5, null, Heave);
             float deckPeak = JumpPeak(ship, player, () => World.Local(ship, player.transform.position).y, Heave);
             string creature = "the tamed creature following him: " + (wolf.InNumShipVolumes > 0 ? "aboard" : "overboard")
@@ -81,7 +81,7 @@ namespace ValheimHost
             body.linearVelocity = Vector3.zero;
             World.Frames(10);
             float groundPeak = JumpPeak(ship, player, () => player.transform.position.y - 35f, 0f);
-            Console.WriteLine("B4 deck jump: peak " + deckPeak.ToString("0.00") + " m over a deck heaving up at "
+            Console.WriteLine("Deck jump: peak " + deckPeak.ToString("0.00") + " m over a deck heaving up at "
                 + Heave.ToString("0.00") + " m/s; " + groundPeak.ToString("0.00") + " m over still ground");
             Console.WriteLine(creature);
         }

@@ -1,6 +1,6 @@
 // The "creatures" scene: a ship sailing at 4 m/s and turning at 0.3 rad/s with tamed creatures on
-// its deck, the player riding a lox among them. Shows the ridden lox's slide angle (B8), idle ones
-// held on their deck spots (B9), one kept aboard (B10) and one taken over from another player (B11).
+// its deck, the player riding a lox among them. Shows the ridden lox's slide angle, idle ones
+// held on their deck spots, one kept aboard and one taken over from another player.
 using System;
 using UnityEngine;
 
@@ -33,10 +33,10 @@ namespace ValheimHost
             neck.GetComponent<ZNetView>().GetZDO().SetOwner(OtherPeer);
             neck.GetComponent<ZNetView>().GetZDO().Set("renritix.physics.aboardOwner", OtherPeer);
             Console.WriteLine("our session " + ZDOMan.GetSessionID() + ", the other player's " + OtherPeer);
-            Console.WriteLine("B8 footing: slide angle of the ridden lox " + lox.GetSlideAngle().ToString("0.0") + ", the wolf "
+            Console.WriteLine("Footing: slide angle of the ridden lox " + lox.GetSlideAngle().ToString("0.0") + ", the wolf "
                 + wolf.GetSlideAngle().ToString("0.0") + ", the player " + player.GetSlideAngle().ToString("0.0"));
 
-            // B9: once settled, a wave knocks the idle wolf (following the player) and the lox 0.5 m aside.
+            // Once settled, a wave knocks the idle wolf (following the player) and the lox 0.5 m aside.
             Vector3 henSpot = World.Local(ship, hen.transform.position), neckSpot = World.Local(ship, neck.transform.position);
             Func<int, bool> other = i =>
             {
@@ -50,10 +50,10 @@ namespace ValheimHost
             wolf.transform.position += ship.transform.right * 0.5f;
             lox.transform.position += ship.transform.right * 0.5f;
             World.Sail(ship, Speed, Turn, 1, other);
-            Console.WriteLine("B9 deck hold: knocked 0.5 m aside, a frame later the wolf / ridden lox stand "
+            Console.WriteLine("Deck hold: knocked 0.5 m aside, a frame later the wolf / ridden lox stand "
                 + Off(wolf, wolfSpot) + " / " + Off(lox, loxSpot) + " m from their deck spots");
 
-            // B10 and B11: ten seconds of sailing.
+            // Ten seconds of sailing.
             ZDO stay = boar.GetComponent<ZNetView>().GetZDO();
             Vector3 boarStart = World.Local(ship, boar.transform.position), point = stay.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
             int moved = 0;
@@ -65,10 +65,10 @@ namespace ValheimHost
                 point = now;
                 return false;
             });
-            Console.WriteLine("B10 stay aboard: after 10 s the boar (following no one, told to stay) is " + Aboard(boar) + ", "
+            Console.WriteLine("Stay aboard: after 10 s the boar (following no one, told to stay) is " + Aboard(boar) + ", "
                 + Off(boar, boarStart) + " m from its first deck spot; its stay point moved with the ship " + moved
                 + " times, now " + Utils.DistanceXZ(point, boar.transform.position).ToString("0.00") + " m from it");
-            Console.WriteLine("B11 claim: hen " + Claim(hen) + "; neck " + Claim(neck));
+            Console.WriteLine("Claim: hen " + Claim(hen) + "; neck " + Claim(neck));
         }
 
         // A tamed creature (this peer's) at a spot in deck space.

@@ -1,4 +1,4 @@
-// The "dive" scene (B15): the player runs and jumps from a cliff edge 5 m over water 40 m deep,
+// The "dive" scene: the player runs and jumps from a cliff edge 5 m over water 40 m deep,
 // from the same cliff over a shelf 1 m under the water, and from a ship's rail 1.2 m over deep
 // water. Each jump prints whether it became a dive, then the feet's height over the water, the
 // visual's pitch and how far the visual is sunk under the body, every 0.2 s. (The stand-in game

@@ -1,4 +1,4 @@
-// The stairs scene (jobs B6, B7): a wooden ladder wakes (its ramp is built then), the player walks
+// The stairs scene: a wooden ladder wakes (its ramp is built then), the player walks
 // up it, stands idle on it and walks down; then the one-way band and a change of RampGap.
 using System;
 using HarmonyLib;

@@ -64,7 +64,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A1_BallsFallAndBounceOffEdgesBallsAndTriangle()
+        public void BallsFallAndBounceOffEdgesBallsAndTriangle()
         {
             Ball black = BlackBall;
             Assert.Equal(30, PlayerBall.Radius);
@@ -85,7 +85,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A2_KeysPushAndSpinThePlayerAndSpaceMakesItAMagnet()
+        public void KeysPushAndSpinThePlayerAndSpaceMakesItAMagnet()
         {
             Player p = PlayerBall;
             Func<Key, Vector2> push = key =>
@@ -124,7 +124,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A3_NumberKeysAddAndRemoveBallsAtTheMouse()
+        public void NumberKeysAddAndRemoveBallsAtTheMouse()
         {
             Func<string> count = () => Output(() => Tap(Key.N)).Trim();
             Tap(Key.Four);
@@ -155,7 +155,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A4_CBuildsAPolygonFromClicksThatBallsBounceOff()
+        public void CBuildsAPolygonFromClicksThatBallsBounceOff()
         {
             EPolygon first = DrawPolygon(new Point(200, 400), new Point(400, 400), new Point(300, 500), new Point(350, 550));
             Assert.IsType<Running>(TopState);
@@ -185,7 +185,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A5_MinusTogglesWindParticlesThatTheMouseWindMoves()
+        public void MinusTogglesWindParticlesThatTheMouseWindMoves()
         {
             Func<int> winds = () => Particles.FindAll(p => p is WindParticle).Count;
             Tap(Key.Minus);
@@ -215,7 +215,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A6_EffectsTurnOnAndOffAndFollowTheMouse()
+        public void EffectsTurnOnAndOffAndFollowTheMouse()
         {
             Ball black = BlackBall;
             Assert.Contains("Gravity turned Off", Output(() => Tap(Key.G)));
@@ -279,7 +279,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A7_PDimsTheWindowAndStopsTheWorld()
+        public void PDimsTheWindowAndStopsTheWorld()
         {
             Place(BlackBall, 300, 300);
             Tap(Key.P);
@@ -297,7 +297,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A8_DebugKeysShowOverlaysAndSwitchCollisionChecks()
+        public void DebugKeysShowOverlaysAndSwitchCollisionChecks()
         {
             Place(BlackBall, 400, 500);
             Rectangle corner = new Rectangle(5, 0, 120, 40);
@@ -345,7 +345,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A9_EscapeOrClosingTheWindowEndsTheLoop()
+        public void EscapeOrClosingTheWindowEndsTheLoop()
         {
             KeyDown(Key.Escape);
             Assert.True(RunEnds());
@@ -356,7 +356,7 @@ namespace Physics.Tests
         }
 
         [Fact]
-        public void A10_KeyConfigsRebindActions()
+        public void KeyConfigsRebindActions()
         {
             Directory.CreateDirectory("Key Configs");
             File.WriteAllText("Key Configs/States.cfg", "# states\npause = LCtrl + P  # comment\nnoSuchAction = K\n");

@@ -1,5 +1,4 @@
-// Jobs B1 (load), B2 (boat carry), B3 (deck grip), B4 (deck jump), B5 (ship camera) and B16
-// (settings and unload), through the plug-in as the host loads it, on a ship the host sails.
+// Load, boat carry, deck grip, deck jump, ship camera, and settings and unload, through the plug-in as the host loads it, on a ship the host sails.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Jobs B8 (mount footing), B9 (creature deck hold), B10 (creature stay aboard) and B11 (claim
-// aboard), through the plug-in as the host loads it, with tamed creatures on a ship.
+// Mount footing, creature deck hold, creature stay aboard and claim aboard, through the plug-in as the host loads it, with tamed creatures on a ship.
 using UnityEngine;
 using ValheimHost;
 using Xunit;

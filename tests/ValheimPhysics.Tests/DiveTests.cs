@@ -1,4 +1,4 @@
-// Job B15 (headfirst dive) through the loaded plug-in, its pose timeline across Leap and Submerged,
+// The headfirst dive through the loaded plug-in, its pose timeline across Leap and Submerged,
 // then the rules it rests on: the height and depth checks along the jump's path, the settings'
 // branches and the body given back when the dive lands or the diver dies.
 using UnityEngine;
@@ -21,7 +21,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B15_AJumpFromACliffOverDeepWaterBecomesAHeadfirstDive()
+        public void AJumpFromACliffOverDeepWaterBecomesAHeadfirstDive()
         {
             Player player = RunAndJump();
             Diver diver = player.GetComponent<Diver>();

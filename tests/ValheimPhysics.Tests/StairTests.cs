@@ -1,4 +1,4 @@
-// Jobs B6 (stair ramp) and B7 (stair feet) through the loaded plug-in, then the rules they rest on.
+// The stair ramp and the stair feet through the loaded plug-in, then the rules they rest on.
 using System;
 using UnityEngine;
 using ValheimHost;
@@ -20,7 +20,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B6_LadderRampCarriesThePlayerUpHoldsHimIdleAndLeadsHimDown()
+        public void LadderRampCarriesThePlayerUpHoldsHimIdleAndLeadsHimDown()
         {
             BoxCollider ramp = StairsScene.Ramp(Wake(StairsScene.MakeLadder("piece_wood_ladder(Clone)", 6)));
             Assert.NotNull(ramp);
@@ -47,7 +47,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B7_FeetStandOnTheirTreadsWhileHipsAndCameraSettle()
+        public void FeetStandOnTheirTreadsWhileHipsAndCameraSettle()
         {
             Wake(StairsScene.MakeLadder("piece_wood_ladder", 6));
             Player player = host.Player(Vector3.zero);
