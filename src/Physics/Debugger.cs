@@ -107,8 +107,8 @@ namespace Physics
 
             // One extra line covers the far edge; for example width 800 with size 100 gives 9
             // lines at x 0..800.
-            int x = ((int)(w / s) + 1);
-            int y = ((int)(h / s) + 1);
+            int x = (w / s + 1);
+            int y = (h / s + 1);
 
             for (int i = 0; i < x; i++)
             {

@@ -104,10 +104,9 @@ namespace Physics
                     drawCount = 0;
                 }
 
-                // TickCountMS is in microseconds, so these run-time figures are microseconds
-                // despite the name.
-                lastRunTook = TickCountMS - runStart;
-                runStart = TickCountMS;
+                // These run-time figures are microseconds.
+                lastRunTook = TickCountMicroseconds - runStart;
+                runStart = TickCountMicroseconds;
 
                 rollingRunTime = RollingAverage(rollingRunTime, lastRunTook);
                 // Estimates time spent outside update and draw by subtracting their averages from
@@ -126,7 +125,7 @@ namespace Physics
         private static void setUPStarget()
         {
             if (ups > 0)
-                target_ups += ((int)(fps - 100) * fps / ups);
+                target_ups += ((fps - TARGET_FPS) * fps / ups);
             if (target_ups > MAX_UPS) target_ups = MAX_UPS;
             if (target_ups < MIN_UPS) target_ups = MIN_UPS;
         }
@@ -208,7 +207,7 @@ namespace Physics
 
         static void UpdateWorld()
         {
-            lastUpdateTook = TickCountMS;
+            lastUpdateTook = TickCountMicroseconds;
 
             Entities.Physics.CollisionHandler.CollisionChecks = 0;
             Entities.Physics.CollisionHandler.ValidCollisions = 0;
@@ -217,7 +216,7 @@ namespace Physics
             Update(); 
             updateCount += 1;//adding to the world update counter
 
-            lastUpdateTook = TickCountMS - lastUpdateTook;
+            lastUpdateTook = TickCountMicroseconds - lastUpdateTook;
             rollingUpdateTime = RollingAverage(rollingUpdateTime, lastUpdateTook);
         }
 
@@ -242,11 +241,11 @@ namespace Physics
 
         static void DrawWorld()
         {
-            lastDrawTook = TickCountMS;
+            lastDrawTook = TickCountMicroseconds;
             Draw();
             drawCount += 1; //adding to the world draw counter
 
-            lastDrawTook = TickCountMS - lastDrawTook;
+            lastDrawTook = TickCountMicroseconds - lastDrawTook;
             rollingDrawTime = RollingAverage(rollingDrawTime, lastDrawTook);
         }
 
@@ -300,7 +299,7 @@ namespace Physics
             get { return DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond; }
         }
 
-        public static long TickCountMS
+        public static long TickCountMicroseconds
         {
             // Ticks divided by 10 gives microseconds.
             get { return DateTime.Now.Ticks / 10; }

@@ -114,9 +114,9 @@ namespace Physics
             return vec.Multiply(c);
         }
 
-        public float Dot(Vector2 vector2)
+        public float Dot(Vector2 vec)
         {
-            return this.X * vector2.X + this.Y * vector2.Y;
+            return this.X * vec.X + this.Y * vec.Y;
         }
         /// <summary>
         /// Scalar t with this·onto / onto·onto; a zero-length onto divides by zero.

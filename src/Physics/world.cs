@@ -39,10 +39,9 @@ namespace Physics
         // buffer for the depth pass.
         renderTarget = new RenderTarget2D(device, pp.BackBufferWidth, pp.BackBufferHeight, true, device.DisplayMode.Format, DepthFormat.Depth24);
         shadowmap = new Texture2D(device, pp.BackBufferWidth, pp.BackBufferHeight);
-        var aa=new GameTime();
         // Run once here so the light matrix is valid before the first draw; this also shifts
         // sunpower by one step.
-        updatesun(aa);
+        updatesun(new GameTime());
         }
 
         private void setupgroundvertices(GraphicsDevice device)

@@ -25,9 +25,9 @@ namespace Physics.Config
             Regex comment = new Regex("#");
             Regex split = new Regex("=");
 
-            string text = comment.Split(line)[0];
+            string beforeComment = comment.Split(line)[0];
 
-            string[] arr = split.Split(text);
+            string[] arr = split.Split(beforeComment);
 
             // Lines with no "=" or more than one are rejected, which also drops blank and
             // comment-only lines.

@@ -90,35 +90,35 @@ namespace Physics.Config {
 		public bool wasReleased() {
 			int numRequired = keyList.Count + butList.Count;
 			int numPressed = 0;
-			int numJustPressed = 0;
+			int numJustReleased = 0;
 			foreach (Key key in keyList) {
 				if (InputMonitor.isPressed(key))
 					numPressed++;
 				if (InputMonitor.wasReleased(key))
-					numJustPressed++;
+					numJustReleased++;
 			}
 			foreach(MouseButton button in butList) {
 				if (InputMonitor.isPressed(button))
 					numPressed++;
 				if (InputMonitor.wasReleased(button))
-					numJustPressed++;
+					numJustReleased++;
 			}
 			// The members that went up this frame count toward completion, so the chord fires when
 			// one member is let go while the rest are still held.
-			return numPressed + numJustPressed == numRequired && numJustPressed > 0;
+			return numPressed + numJustReleased == numRequired && numJustReleased > 0;
 		}
 		public bool isReleased() {
 			int numRequired = keyList.Count + butList.Count;
-			int numPressed = 0;
+			int numReleased = 0;
 			foreach (Key key in keyList) {
 				if (InputMonitor.isReleased(key))
-					numPressed++;
+					numReleased++;
 			}
 			foreach(MouseButton button in butList) {
 				if (InputMonitor.isReleased(button))
-					numPressed++;
+					numReleased++;
 			}
-			return numPressed == numRequired;
+			return numReleased == numRequired;
 		}
 
 		// Input to strings

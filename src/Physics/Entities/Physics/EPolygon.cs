@@ -84,16 +84,16 @@ namespace Physics.Entities.Physics
         }
         private void CreateBindingBox()
         {
-            Vector2[] pts = screenPoints;
+            Vector2[] screen = screenPoints;
             
-            if(pts.Length == 0) return;
+            if(screen.Length == 0) return;
 
-            this.maxX = pts[0].X;
-            this.minX = pts[0].X;
-            this.maxY = pts[0].Y;
-            this.minY = pts[0].Y;
+            this.maxX = screen[0].X;
+            this.minX = screen[0].X;
+            this.maxY = screen[0].Y;
+            this.minY = screen[0].Y;
 
-            foreach (Vector2 v in pts)
+            foreach (Vector2 v in screen)
             {
                 if (maxX < v.X)    maxX = v.X;
                 if (minX > v.X)    minX = v.X;
@@ -103,14 +103,14 @@ namespace Physics.Entities.Physics
         }
         public override void Draw(SdlDotNet.Surface target)
         {
-            Vector2[] pts = screenPoints;
+            Vector2[] screen = screenPoints;
             // The branch depends on the stored point count, while the drawing uses the
             // screen-space copy.
             if (this.pts == null) return;
             else if (this.pts.Length == 1)
-                target.DrawPixel((int)pts[0].X, (int)pts[0].Y, color);
+                target.DrawPixel((int)screen[0].X, (int)screen[0].Y, color);
             else if(this.pts.Length == 2)
-                target.DrawLine(new SdlDotNet.Line((short)pts[0].X,(short)pts[0].Y,(short)pts[1].X,(short)pts[1].Y),color,true);
+                target.DrawLine(new SdlDotNet.Line((short)screen[0].X,(short)screen[0].Y,(short)screen[1].X,(short)screen[1].Y),color,true);
             else 
             {
                 SdlDotNet.Polygon poly = CreatePoly();

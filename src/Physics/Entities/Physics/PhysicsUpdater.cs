@@ -40,7 +40,7 @@ namespace Physics.Entities.Physics
                 {
                     // Players are treated as balls in the tiled path, so Player must derive from
                     // Ball.
-                    Balls.Add((Ball)p);
+                    Balls.Add(p);
                 }
 
                 foreach (PhysicsE e in physicsE)
