@@ -54,15 +54,15 @@ namespace ValheimPhysics
             if (!Safety.TryNoseRamp(nose.ToArray(), tops.ToArray(), ladder.transform.position.y, clearance, out slope, out intercept, out near, out far, out top0, out top1)) return Reject(id);
 
             // Side is the mean lateral centre of the treads that passed TreadNose.
-            float side = sideSum / nose.Count, half = 0f;
-            foreach (Tread tread in profile) half = Mathf.Max(half, tread.Half * 2f);
+            float side = sideSum / nose.Count, width = 0f;
+            foreach (Tread tread in profile) width = Mathf.Max(width, tread.Half * 2f);
             // The widest tread sets the one-way band. A 0.5 half-width gives halfTread 0.5, while
             // 0.3 is clamped up to 0.8 and gives 0.4. The collider itself is always Width wide.
-            half = Mathf.Clamp(half, 0.8f, Width); float halfTread = half * 0.5f; half = Width;
-            // These two are perpendicular for any slope. "normal" runs up the ramp (one unit
-            // forward, slope units up) and becomes the box's length axis. "axis" is the surface
+            width = Mathf.Clamp(width, 0.8f, Width); float halfTread = width * 0.5f; width = Width;
+            // These two are perpendicular for any slope. "upSlope" runs up the ramp (one unit
+            // forward, slope units up) and becomes the box's length axis. "normal" is the surface
             // normal and the thickness axis.
-            Vector3 normal = (forward + Vector3.up * slope).normalized, axis = (Vector3.up - forward * slope).normalized;
+            Vector3 upSlope = (forward + Vector3.up * slope).normalized, normal = (Vector3.up - forward * slope).normalized;
             Vector3 center = forward * ((near + far) * 0.5f) + right * side + Vector3.up * ((top0 + top1) * 0.5f);
             // Length spans the two end points. For example, a 2 m run rising 1.5 m gives 2.5 m.
             float length = Mathf.Sqrt((far - near) * (far - near) + (top1 - top0) * (top1 - top0));
@@ -75,12 +75,12 @@ namespace ValheimPhysics
             surface.layer = blocker >= 0 ? blocker : ladder.gameObject.layer;
             // Lowering by half of Thickness (0.04) puts the top face through the midpoint of the
             // end points, instead of the box centre.
-            surface.transform.position = center - axis * 0.04f;
-            surface.transform.rotation = Quaternion.LookRotation(normal, axis);
+            surface.transform.position = center - normal * 0.04f;
+            surface.transform.rotation = Quaternion.LookRotation(upSlope, normal);
             // worldPositionStays keeps the pose computed above. The ramp then moves and is
             // destroyed with the ladder.
             surface.transform.SetParent(ladder.transform, true);
-            surface.AddComponent<BoxCollider>().size = new Vector3(half, Thickness, length);
+            surface.AddComponent<BoxCollider>().size = new Vector3(width, Thickness, length);
             RampData data = surface.AddComponent<RampData>();
             data.Forward = forward;
             data.Right = right;
@@ -159,13 +159,13 @@ namespace ValheimPhysics
                 Collider rampCollider = surface.GetComponent<Collider>();
                 if (!rampCollider) continue;
                 RampData data = surface.GetComponent<RampData>();
-                bool above = Vector3.Dot(delta, own.up) < -0.15f; // signed, so deep underneath still ignores
+                bool ignore = Vector3.Dot(delta, own.up) < -0.15f; // signed, so deep underneath still ignores
                 // Collision is also ignored more than HalfTread + 0.15 to the side of the tread
                 // centre. With HalfTread 0.5, that is from 0.65 out.
-                if (data && Mathf.Abs(Vector3.Dot(p, data.Right) - data.Side) > data.HalfTread + 0.15f) above = true;
+                if (data && Mathf.Abs(Vector3.Dot(p, data.Right) - data.Side) > data.HalfTread + 0.15f) ignore = true;
                 // This is set every tick in both directions, so leaving those zones restores
                 // collision.
-                Physics.IgnoreCollision(playerCollider, rampCollider, above);
+                Physics.IgnoreCollision(playerCollider, rampCollider, ignore);
             }
         }
 

@@ -192,7 +192,7 @@ namespace ValheimPhysics
         float age = now - s.TrailTime[i];
         // Speed is the largest displacement over age among samples 0.2 to 0.6 s old. For example,
         // 0.3 m in 0.4 s gives 0.75 m/s.
-        if (age >= MaxUp && age <= RampProbe) s.Speed = Mathf.Max(s.Speed, (position - s.Trail[i]).magnitude / age);
+        if (age >= 0.2f && age <= 0.6f) s.Speed = Mathf.Max(s.Speed, (position - s.Trail[i]).magnitude / age);
       }
       // Hysteresis: a foot becomes still below 0.25 m/s and only stops being still above 0.5, so a
       // speed near one threshold does not flicker.
@@ -231,7 +231,7 @@ namespace ValheimPhysics
       {
         s.Target = 0f;
         // The hips ease back to 0 with a smooth time of 0.1 s and at most 8 m/s.
-        s.Offset = Mathf.SmoothDamp(s.Offset, 0f, ref s.OffsetVelocity, BehindLimit, 8f, delta);
+        s.Offset = Mathf.SmoothDamp(s.Offset, 0f, ref s.OffsetVelocity, 0.1f, 8f, delta);
         s.Visual.localPosition = s.Baseline + Vector3.up * s.Offset;
         s.Left.Lift = s.Right.Lift = 0f;
         s.Left.Weight = s.Right.Weight = 0f;
@@ -268,7 +268,7 @@ namespace ValheimPhysics
         {
           bool known = false;
           foreach (Tread have in chain)
-            if (Mathf.Abs(have.Near - tread.Near) < BehindLimit && Mathf.Abs(have.Top - tread.Top) < BehindLimit) known = true;
+            if (Mathf.Abs(have.Near - tread.Near) < 0.1f && Mathf.Abs(have.Top - tread.Top) < 0.1f) known = true;
           if (!known) chain.Add(tread);
         }
       }
@@ -299,7 +299,7 @@ namespace ValheimPhysics
       bool found = false;
       foreach (Foot foot in new Foot[] { s.Left, s.Right })
       {
-        if (!foot.HasTread || foot.Stance < RampProbe) continue;
+        if (!foot.HasTread || foot.Stance < 0.6f) continue;
         // How far the hips may drop for this foot. The current offset is taken out of the foot
         // height. Tread 9.8, footOffset 0.05, foot 10.0, offset -0.1 gives 9.85 - 10.1 = -0.25.
         limit = Mathf.Min(limit, foot.TreadTop + footOffset - (foot.Pos.y - s.Offset));
@@ -311,7 +311,7 @@ namespace ValheimPhysics
 
       float before = s.Offset;
       // the hips ease toward their target
-      s.Offset = Mathf.SmoothDamp(s.Offset, s.Target, ref s.OffsetVelocity, BehindLimit, 8f, dt);
+      s.Offset = Mathf.SmoothDamp(s.Offset, s.Target, ref s.OffsetVelocity, 0.1f, 8f, dt);
       s.Visual.localPosition = s.Baseline + Vector3.up * s.Offset;
       // Feet follow this frame's hip movement.
       float drop = s.Offset - before;
@@ -327,8 +327,8 @@ namespace ValheimPhysics
       foot.Rotation = animator.GetIKRotation(goal);
       // Sole height in the visual's local space: 1 when the sole sits on the baseline, 0 at
       // downMax or higher. With downMax 0.5, a sole 0.2 up gives 0.6.
-      float tread = visual.InverseTransformPoint(foot.Pos - visual.up * footOffset).y;
-      float weight = downMax > 0f ? 1f - Mathf.Clamp01(tread / downMax) : 0f;
+      float sole = visual.InverseTransformPoint(foot.Pos - visual.up * footOffset).y;
+      float weight = downMax > 0f ? 1f - Mathf.Clamp01(sole / downMax) : 0f;
       foot.Stance = Mathf.MoveTowards(foot.Stance, weight, dt * 10f);
 
       RampData ramp = s.Ramp;
@@ -338,14 +338,14 @@ namespace ValheimPhysics
       float facing = Vector3.Dot(foot.Rotation * Vector3.forward, ramp.Forward);
       // The foot's span along the slope. Facing up the slope it reaches 0.08 back and 0.22 ahead.
       // Facing down it is the reverse. Sideways it is 0.08 either way.
-      float rear = along + (facing >= 0f ? -0.08f : -0.22f) * Mathf.Abs(facing) - Smooth * (1f - Mathf.Abs(facing));
-      float front = along + (facing >= 0f ? 0.22f : Smooth) * Mathf.Abs(facing) + Smooth * (1f - Mathf.Abs(facing));
+      float rear = along + (facing >= 0f ? -0.08f : -0.22f) * Mathf.Abs(facing) - 0.08f * (1f - Mathf.Abs(facing));
+      float front = along + (facing >= 0f ? 0.22f : 0.08f) * Mathf.Abs(facing) + 0.08f * (1f - Mathf.Abs(facing));
 
       float top = float.MinValue;
       foreach (Tread candidate in s.Chain)
       {
         if (front < candidate.Near || rear > candidate.Far) continue;
-        if (Mathf.Abs(side - candidate.Side) > candidate.Half + BehindLimit) continue;
+        if (Mathf.Abs(side - candidate.Side) > candidate.Half + 0.1f) continue;
         if (candidate.Top > foot.Pos.y + 0.45f) continue; // beyond reach
         if (candidate.Top <= top) continue;
         top = candidate.Top;
@@ -357,8 +357,8 @@ namespace ValheimPhysics
         RaycastHit above;
         // The ray runs from 1 m above the foot, 2 m down, on ground layers. A hit more than 3 cm
         // above the tread discards that tread.
-        if (Physics.Raycast(new Vector3(foot.Pos.x, foot.Pos.y + RampReach, foot.Pos.z), Vector3.down,
-          out above, RampReach + 1f, groundMask, QueryTriggerInteraction.Ignore) && above.point.y > top + 0.03f)
+        if (Physics.Raycast(new Vector3(foot.Pos.x, foot.Pos.y + 1f, foot.Pos.z), Vector3.down,
+          out above, 2f, groundMask, QueryTriggerInteraction.Ignore) && above.point.y > top + 0.03f)
           top = float.MinValue;
       }
       // Standing still with the hips well below the tread: pull the foot onto a higher tread nearby.
@@ -375,11 +375,11 @@ namespace ValheimPhysics
         foreach (Tread candidate in s.Chain)
         {
           if (candidate.Top <= top || candidate.Top > foot.Pos.y + 0.45f) continue;
-          if (Mathf.Abs(side - candidate.Side) > candidate.Half + BehindLimit) continue;
+          if (Mathf.Abs(side - candidate.Side) > candidate.Half + 0.1f) continue;
           // A higher tread qualifies only if a slide of at most 0.3 along the slope lands the foot
           // 0.1 inside its edge.
-          float onto = along < candidate.Near ? candidate.Near + BehindLimit
-            : along > candidate.Far ? candidate.Far - BehindLimit : along;
+          float onto = along < candidate.Near ? candidate.Near + 0.1f
+            : along > candidate.Far ? candidate.Far - 0.1f : along;
           float stride = onto - along;
           if (Mathf.Abs(stride) > 0.3f) continue;
           if (candidate.Top > planted)
