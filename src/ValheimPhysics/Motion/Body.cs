@@ -33,7 +33,7 @@ namespace ValheimPhysics.Motion
         private static readonly Dictionary<int, object> owners = new Dictionary<int, object>();
         private static readonly AccessTools.FieldRef<Character, UnityEngine.GameObject> fVisual =
             AccessTools.FieldRefAccess<Character, UnityEngine.GameObject>("m_visual");
-        private static readonly AccessTools.FieldRef<Character, Rigidbody> fCorpoBicho =
+        private static readonly AccessTools.FieldRef<Character, Rigidbody> fBody =
             AccessTools.FieldRefAccess<Character, Rigidbody>("m_body");
         private bool ok;
 
@@ -110,47 +110,47 @@ namespace ValheimPhysics.Motion
         {
             ok = true;
             GameObject gameObject = fVisual(player);
-            visual = gameObject ? (Transform)gameObject.transform : null;
+            visual = gameObject ? gameObject.transform : null;
             // the visual must be a child model, not the player's own transform
-            if (visual == ((Component)player).transform)
+            if (visual == player.transform)
             {
                 visual = null;
             }
-            anim = ((Component)player).GetComponentInChildren<Animator>();
-            hips = B(HumanBodyBones.Hips, "Hips");
-            spine = B(HumanBodyBones.Spine, "Spine");
-            neck = B(HumanBodyBones.Neck, "Neck");
-            head = B(HumanBodyBones.Head, "Head");
-            seg[0] = B(HumanBodyBones.RightUpperArm, "RightArm");
-            segChild[0] = B(HumanBodyBones.RightLowerArm, "RightForeArm");
-            seg[1] = B(HumanBodyBones.LeftUpperArm, "LeftArm");
-            segChild[1] = B(HumanBodyBones.LeftLowerArm, "LeftForeArm");
+            anim = player.GetComponentInChildren<Animator>();
+            hips = Bone(HumanBodyBones.Hips, "Hips");
+            spine = Bone(HumanBodyBones.Spine, "Spine");
+            neck = Bone(HumanBodyBones.Neck, "Neck");
+            head = Bone(HumanBodyBones.Head, "Head");
+            seg[0] = Bone(HumanBodyBones.RightUpperArm, "RightArm");
+            segChild[0] = Bone(HumanBodyBones.RightLowerArm, "RightForeArm");
+            seg[1] = Bone(HumanBodyBones.LeftUpperArm, "LeftArm");
+            segChild[1] = Bone(HumanBodyBones.LeftLowerArm, "LeftForeArm");
             // The chain reuses transforms: a forearm is both the child of an upper arm and the
             // parent of a hand. Even indices are the right side, odd the left, and 10 is the neck.
             seg[2] = segChild[0];
-            segChild[2] = B(HumanBodyBones.RightHand, "RightHand");
+            segChild[2] = Bone(HumanBodyBones.RightHand, "RightHand");
             seg[3] = segChild[1];
-            segChild[3] = B(HumanBodyBones.LeftHand, "LeftHand");
-            seg[4] = B(HumanBodyBones.RightUpperLeg, "RightUpLeg");
-            segChild[4] = B(HumanBodyBones.RightLowerLeg, "RightLeg");
-            seg[5] = B(HumanBodyBones.LeftUpperLeg, "LeftUpLeg");
-            segChild[5] = B(HumanBodyBones.LeftLowerLeg, "LeftLeg");
+            segChild[3] = Bone(HumanBodyBones.LeftHand, "LeftHand");
+            seg[4] = Bone(HumanBodyBones.RightUpperLeg, "RightUpLeg");
+            segChild[4] = Bone(HumanBodyBones.RightLowerLeg, "RightLeg");
+            seg[5] = Bone(HumanBodyBones.LeftUpperLeg, "LeftUpLeg");
+            segChild[5] = Bone(HumanBodyBones.LeftLowerLeg, "LeftLeg");
             seg[6] = segChild[4];
-            segChild[6] = B(HumanBodyBones.RightFoot, "RightFoot");
+            segChild[6] = Bone(HumanBodyBones.RightFoot, "RightFoot");
             seg[7] = segChild[5];
-            segChild[7] = B(HumanBodyBones.LeftFoot, "LeftFoot");
+            segChild[7] = Bone(HumanBodyBones.LeftFoot, "LeftFoot");
             seg[8] = segChild[6];
-            segChild[8] = B(HumanBodyBones.RightToes, "RightToeBase");
+            segChild[8] = Bone(HumanBodyBones.RightToes, "RightToeBase");
             seg[9] = segChild[7];
-            segChild[9] = B(HumanBodyBones.LeftToes, "LeftToeBase");
+            segChild[9] = Bone(HumanBodyBones.LeftToes, "LeftToeBase");
             seg[10] = neck;
             segChild[10] = head;
-            finger[0] = B(HumanBodyBones.RightMiddleProximal, "RightHandMiddle1");
-            indexFinger[0] = B(HumanBodyBones.RightIndexProximal, "RightHandIndex1");
-            pinky[0] = B(HumanBodyBones.RightLittleProximal, "RightHandPinky1");
-            finger[1] = B(HumanBodyBones.LeftMiddleProximal, "LeftHandMiddle1");
-            indexFinger[1] = B(HumanBodyBones.LeftIndexProximal, "LeftHandIndex1");
-            pinky[1] = B(HumanBodyBones.LeftLittleProximal, "LeftHandPinky1");
+            finger[0] = Bone(HumanBodyBones.RightMiddleProximal, "RightHandMiddle1");
+            indexFinger[0] = Bone(HumanBodyBones.RightIndexProximal, "RightHandIndex1");
+            pinky[0] = Bone(HumanBodyBones.RightLittleProximal, "RightHandPinky1");
+            finger[1] = Bone(HumanBodyBones.LeftMiddleProximal, "LeftHandMiddle1");
+            indexFinger[1] = Bone(HumanBodyBones.LeftIndexProximal, "LeftHandIndex1");
+            pinky[1] = Bone(HumanBodyBones.LeftLittleProximal, "LeftHandPinky1");
             // Only the spine and the parent bones of the segments are saved, restored and
             // speed-limited. Each transform appears once.
             touched.Clear();
@@ -169,13 +169,13 @@ namespace ValheimPhysics.Motion
         /// The humanoid mapping is tried first. Otherwise the first child with this exact name is
         /// used, searching inactive ones too; null is returned if neither finds a bone.
         /// </summary>
-        private Transform B(HumanBodyBones hb, string name)
+        private Transform Bone(HumanBodyBones hb, string name)
         {
             Transform t = null;
             if (anim && anim.isHuman) { t = anim.GetBoneTransform(hb); }
             if (!t)
             {
-                foreach (Transform c in ((Component)player).GetComponentsInChildren<Transform>(true))
+                foreach (Transform c in player.GetComponentsInChildren<Transform>(true))
                 {
                     if (c.name == name) { t = c; break; }
                 }
@@ -298,31 +298,31 @@ namespace ValheimPhysics.Motion
                 return;
             }
             HingeCap(thigh, shin, foot, KneeMax);
-            Vector3 norm = (shin.position - thigh.position).normalized;
-            Vector3 n = foot.position - shin.position;
-            Vector3 cross = -Vector3.Cross(norm, visual.right);
+            Vector3 thighDir = (shin.position - thigh.position).normalized;
+            Vector3 shinVec = foot.position - shin.position;
+            Vector3 cross = -Vector3.Cross(thighDir, visual.right);
             // A value under 0.25 means the thigh lies within 30° of visual.right, so the bend side
             // cannot be told.
-            if (cross.sqrMagnitude < 0.25f || n.sqrMagnitude < 1e-8f)
+            if (cross.sqrMagnitude < 0.25f || shinVec.sqrMagnitude < 1e-8f)
             {
                 return;
             }
             cross.Normalize();
-            Vector3 vec = n - norm * Vector3.Dot(n, norm);
+            Vector3 bend = shinVec - thighDir * Vector3.Dot(shinVec, thighDir);
             // Below 0.17, the leg is within about 10° of straight and is left alone.
-            if (vec.magnitude < n.magnitude * 0.17f)
+            if (bend.magnitude < shinVec.magnitude * 0.17f)
             {
                 return;
             }
             // Flipping happens only when the bend points 120° or more away from cross.
-            if (Vector3.Dot(vec.normalized, cross) > -0.5f)
+            if (Vector3.Dot(bend.normalized, cross) > -0.5f)
             {
                 return;
             }
-            // Cross is perpendicular to the thigh, so this reflects n through the plane normal to
+            // Cross is perpendicular to the thigh, so this reflects shinVec through the plane normal to
             // cross.
-            Vector3 vec2 = n - 2f * Vector3.Dot(vec, cross) * cross;
-            Aim(shin, foot, vec2, 1f);
+            Vector3 mirrored = shinVec - 2f * Vector3.Dot(bend, cross) * cross;
+            Aim(shin, foot, mirrored, 1f);
         }
 
         /// <summary>
@@ -373,19 +373,19 @@ namespace ValheimPhysics.Motion
         /// <summary>Aims each segment along its direction, given in the visual's right, up and forward axes.</summary>
         public void Write(Vector3[] dirs, float f, float backbone)
         {
-            Vector3 pos = visual.up;
-            Vector3 left = visual.forward;
-            Vector3 left2 = visual.right;
-            Aim(spine, neck, pos, f * backbone);
-            for (int rl = 0; rl < 11; rl++)
+            Vector3 up = visual.up;
+            Vector3 forward = visual.forward;
+            Vector3 right = visual.right;
+            Aim(spine, neck, up, f * backbone);
+            for (int i = 0; i < 11; i++)
             {
-                Vector3 trf = dirs[rl];
+                Vector3 local = dirs[i];
                 // The x component is negated for left segments, so one set of directions mirrors
                 // across both sides. For the neck, x is dropped entirely and the weight is cut to
                 // 0.7.
-                float number = rl == 10 ? 0f : (rl % 2 == 0 ? 1f : -1f);
-                Vector3 dir = left2 * (trf.x * number) + pos * trf.y + left * trf.z;
-                Aim(seg[rl], segChild[rl], dir, rl == 10 ? f * 0.7f : f);
+                float xSign = i == 10 ? 0f : (i % 2 == 0 ? 1f : -1f);
+                Vector3 dir = right * (local.x * xSign) + up * local.y + forward * local.z;
+                Aim(seg[i], segChild[i], dir, i == 10 ? f * 0.7f : f);
             }
         }
 
@@ -402,23 +402,23 @@ namespace ValheimPhysics.Motion
             {
                 return;
             }
-            Vector3 vec = Vector3.Cross(fingers, sideSign);
+            Vector3 wanted = Vector3.Cross(fingers, sideSign);
             for (int j = 0; j < 2; j++)
             {
-                Vector3 vec2 = (finger[k].position - hand.position).normalized;
-                Vector3 vec3 = indexFinger[k].position - pinky[k].position;
-                Vector3 vec4 = j == 0 ? (hand.position - forearm.position).normalized : vec2;
-                Vector3 vec5 = Vector3.ProjectOnPlane(Vector3.Cross(vec2, vec3), vec4);
-                Vector3 vec6 = Vector3.ProjectOnPlane(vec, vec4);
-                if (vec4.sqrMagnitude < 1e-8f || vec5.sqrMagnitude < 1e-8f || vec6.sqrMagnitude < 1e-8f)
+                Vector3 toMiddle = (finger[k].position - hand.position).normalized;
+                Vector3 pinkyToIndex = indexFinger[k].position - pinky[k].position;
+                Vector3 axis = j == 0 ? (hand.position - forearm.position).normalized : toMiddle;
+                Vector3 palm = Vector3.ProjectOnPlane(Vector3.Cross(toMiddle, pinkyToIndex), axis);
+                Vector3 wantedFlat = Vector3.ProjectOnPlane(wanted, axis);
+                if (axis.sqrMagnitude < 1e-8f || palm.sqrMagnitude < 1e-8f || wantedFlat.sqrMagnitude < 1e-8f)
                 {
                     return;
                 }
                 // The palm normal is cross(hand→middle, pinky→index), and it is rolled toward
                 // cross(fingers, sideSign). The weight w is clamped to 0..1.
-                float num = Vector3.SignedAngle(vec5, vec6, vec4) * Mathf.Clamp01(w);
-                Transform transform = j == 0 ? forearm : hand;
-                transform.rotation = Quaternion.AngleAxis(j == 0 ? num * 0.6f : num, vec4) * transform.rotation;
+                float angle = Vector3.SignedAngle(palm, wantedFlat, axis) * Mathf.Clamp01(w);
+                Transform bone = j == 0 ? forearm : hand;
+                bone.rotation = Quaternion.AngleAxis(j == 0 ? angle * 0.6f : angle, axis) * bone.rotation;
             }
         }
 
@@ -432,13 +432,13 @@ namespace ValheimPhysics.Motion
             {
                 return;
             }
-            Vector3 vec = child.position - bone.position;
-            if (vec.sqrMagnitude < 1e-8f || dir.sqrMagnitude < 1e-8f)
+            Vector3 toChild = child.position - bone.position;
+            if (toChild.sqrMagnitude < 1e-8f || dir.sqrMagnitude < 1e-8f)
             {
                 return;
             }
-            Vector3 normalized = Vector3.Slerp(vec.normalized, dir.normalized, Mathf.Clamp01(w));
-            bone.rotation = Quaternion.FromToRotation(vec, normalized) * bone.rotation;
+            Vector3 aimed = Vector3.Slerp(toChild.normalized, dir.normalized, Mathf.Clamp01(w));
+            bone.rotation = Quaternion.FromToRotation(toChild, aimed) * bone.rotation;
         }
 
         public static void TwoBone(Transform a, Transform b, Transform c, Vector3 target, Vector3 bend, float w)
@@ -447,31 +447,31 @@ namespace ValheimPhysics.Motion
             {
                 return;
             }
-            float num = Vector3.Distance(a.position, b.position);
-            float num2 = Vector3.Distance(b.position, c.position);
-            Vector3 vec = target - a.position;
+            float upperLength = Vector3.Distance(a.position, b.position);
+            float lowerLength = Vector3.Distance(b.position, c.position);
+            Vector3 toTarget = target - a.position;
             // The reach is kept between 65% of the full length and just short of it. For bones of
             // 0.3 and 0.3, that range is 0.39 to 0.599.
-            float num3 = Mathf.Clamp(vec.magnitude, (num + num2) * 0.65f, num + num2 - 0.001f);
-            Vector3 normalized = vec.normalized;
-            // By the law of cosines, num4 is the elbow's distance along the reach and num5 its
+            float reach = Mathf.Clamp(toTarget.magnitude, (upperLength + lowerLength) * 0.65f, upperLength + lowerLength - 0.001f);
+            Vector3 reachDir = toTarget.normalized;
+            // By the law of cosines, elbowAlong is the elbow's distance along the reach and elbowHeight its
             // height off the reach line. The elbow is placed toward bend; a bend parallel to the
             // reach leaves it on the line.
-            float num4 = (num * num - num2 * num2 + num3 * num3) / (2f * num3);
-            float num5 = Mathf.Sqrt(Mathf.Max(0f, num * num - num4 * num4));
-            Vector3 normalized2 = (bend - normalized * Vector3.Dot(bend, normalized)).normalized;
-            Vector3 vec2 = a.position + normalized * num4 + normalized2 * num5;
-            Vector3 normalized3 = (b.position - a.position).normalized;
-            Vector3 normalized4 = (vec2 - a.position).normalized;
+            float elbowAlong = (upperLength * upperLength - lowerLength * lowerLength + reach * reach) / (2f * reach);
+            float elbowHeight = Mathf.Sqrt(Mathf.Max(0f, upperLength * upperLength - elbowAlong * elbowAlong));
+            Vector3 bendDir = (bend - reachDir * Vector3.Dot(bend, reachDir)).normalized;
+            Vector3 elbow = a.position + reachDir * elbowAlong + bendDir * elbowHeight;
+            Vector3 upperDir = (b.position - a.position).normalized;
+            Vector3 elbowDir = (elbow - a.position).normalized;
             // When the upper bone points well away from the new elbow direction (dot below 0.3,
             // fully at -0.4), it first swings through a direction pushed toward bend. This makes
             // it turn round the bend side rather than the shortest arc.
-            float num6 = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, -0.4f, Vector3.Dot(normalized3, normalized4)));
-            if (num6 > 0f)
+            float swing = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, -0.4f, Vector3.Dot(upperDir, elbowDir)));
+            if (swing > 0f)
             {
-                Aim(a, b, (normalized3 + normalized4 + normalized2 * 0.8f).normalized, w * num6);
+                Aim(a, b, (upperDir + elbowDir + bendDir * 0.8f).normalized, w * swing);
             }
-            Aim(a, b, vec2 - a.position, w);
+            Aim(a, b, elbow - a.position, w);
             Aim(b, c, target - b.position, w);
         }
 
@@ -490,8 +490,8 @@ namespace ValheimPhysics.Motion
                 if (x <= c[i][0])
                 {
                     // The Max guards against two rows sharing a key.
-                    float num = (x - c[i - 1][0]) / Mathf.Max(1e-05f, c[i][0] - c[i - 1][0]);
-                    return Mathf.Lerp(c[i - 1][1], c[i][1], num);
+                    float t = (x - c[i - 1][0]) / Mathf.Max(1e-05f, c[i][0] - c[i - 1][0]);
+                    return Mathf.Lerp(c[i - 1][1], c[i][1], t);
                 }
             }
             return c[c.Length - 1][1];
@@ -506,12 +506,12 @@ namespace ValheimPhysics.Motion
             {
                 return;
             }
-            MonsterAI component = ((Component)mount).GetComponent<MonsterAI>();
-            if (component)
+            MonsterAI ai = mount.GetComponent<MonsterAI>();
+            if (ai)
             {
-                component.StopMoving();
+                ai.StopMoving();
             }
-            Rigidbody rigidbody = fCorpoBicho(mount);
+            Rigidbody rigidbody = fBody(mount);
             if (rigidbody && !rigidbody.isKinematic)
             {
                 rigidbody.linearVelocity = Vector3.zero;

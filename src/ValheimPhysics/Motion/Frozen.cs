@@ -14,13 +14,13 @@ namespace ValheimPhysics.Motion
     internal sealed class Frozen
     {
         /// <summary>
-        /// This holds one capture per mount, shared by all its Frozen objects. vel[i] belongs to
+        /// This holds one capture per mount, shared by all its Frozen objects. speeds[i] belongs to
         /// anims[i].
         /// </summary>
         private sealed class Original
         {
             public readonly List<Animator> anims = new List<Animator>();
-            public readonly List<float> vel = new List<float>();
+            public readonly List<float> speeds = new List<float>();
             public int uses;
             public Rigidbody body;
             public bool wasKinematic;
@@ -31,7 +31,7 @@ namespace ValheimPhysics.Motion
 
         private static readonly Dictionary<Character, Original> originals = new Dictionary<Character, Original>();
 
-        private static readonly AccessTools.FieldRef<Character, Rigidbody> fCorpo =
+        private static readonly AccessTools.FieldRef<Character, Rigidbody> fBody =
             AccessTools.FieldRefAccess<Character, Rigidbody>("m_body");
 
         /// <summary>
@@ -62,24 +62,24 @@ namespace ValheimPhysics.Motion
             if (!originals.TryGetValue(b, out o))
             {
                 o = new Original();
-                foreach (Animator a in ((Component)b).GetComponentsInChildren<Animator>())
+                foreach (Animator a in b.GetComponentsInChildren<Animator>())
                 {
                     if (a)
                     {
                         o.anims.Add(a);
-                        o.vel.Add(a.speed);
+                        o.speeds.Add(a.speed);
                     }
                 }
-                o.body = fCorpo(b);
-                if ((bool)o.body)
+                o.body = fBody(b);
+                if (o.body)
                 {
                     o.wasKinematic = o.body.isKinematic;
                     o.savedConstraints = o.body.constraints;
                 }
-                o.ai = ((Component)b).GetComponent<MonsterAI>();
-                if ((bool)o.ai)
+                o.ai = b.GetComponent<MonsterAI>();
+                if (o.ai)
                 {
-                    o.aiWasOn = ((Behaviour)o.ai).enabled;
+                    o.aiWasOn = o.ai.enabled;
                 }
                 originals[b] = o;
             }
@@ -87,15 +87,15 @@ namespace ValheimPhysics.Motion
             o.uses++;
             for (int i = 0; i < o.anims.Count; i++)
             {
-                if ((bool)(UnityEngine.Object)o.anims[i])
+                if (o.anims[i])
                 {
                     // The speed is set from the saved value, not the current one, so freezing
                     // twice does not compound. For example, 1 × 0.2 stays 0.2 rather than becoming
                     // 0.04.
-                    o.anims[i].speed = o.vel[i] * Slow;
+                    o.anims[i].speed = o.speeds[i] * Slow;
                 }
             }
-            if ((bool)(UnityEngine.Object)o.body)
+            if (o.body)
             {
                 if (!o.body.isKinematic)
                 {
@@ -105,10 +105,10 @@ namespace ValheimPhysics.Motion
                 // isKinematic is left as it is here, but Restore writes back wasKinematic.
                 o.body.constraints = RigidbodyConstraints.FreezeAll;
             }
-            if ((bool)(UnityEngine.Object)o.ai)
+            if (o.ai)
             {
                 o.ai.StopMoving();
-                ((Behaviour)o.ai).enabled = false;
+                o.ai.enabled = false;
             }
         }
 
@@ -125,14 +125,14 @@ namespace ValheimPhysics.Motion
             for (int i = 0; i < o.anims.Count; i++)
             {
                 Animator a = o.anims[i];
-                float v = o.vel[i] * Slow;
+                float v = o.speeds[i] * Slow;
                 // The speed is written only when it drifts by more than 1e-4.
                 if (a && Mathf.Abs(a.speed - v) > 1e-4f)
                 {
                     a.speed = v;
                 }
             }
-            if ((bool)o.body && !o.body.isKinematic)
+            if (o.body && !o.body.isKinematic)
             {
                 o.body.linearVelocity = Vector3.zero;
                 o.body.angularVelocity = Vector3.zero;
@@ -163,19 +163,19 @@ namespace ValheimPhysics.Motion
         {
             for (int i = 0; i < o.anims.Count; i++)
             {
-                if ((bool)(UnityEngine.Object)o.anims[i])
+                if (o.anims[i])
                 {
-                    o.anims[i].speed = o.vel[i];
+                    o.anims[i].speed = o.speeds[i];
                 }
             }
-            if ((bool)(UnityEngine.Object)o.body)
+            if (o.body)
             {
                 o.body.constraints = o.savedConstraints;
                 o.body.isKinematic = o.wasKinematic;
             }
-            if ((bool)(UnityEngine.Object)o.ai)
+            if (o.ai)
             {
-                ((Behaviour)o.ai).enabled = o.aiWasOn;
+                o.ai.enabled = o.aiWasOn;
             }
         }
     }

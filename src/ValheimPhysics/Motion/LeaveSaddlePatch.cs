@@ -20,24 +20,24 @@ namespace ValheimPhysics.Motion {
             if (sadle && sadle.m_attachPoint == riding) leavingMount = mount;
             if (!MotionSettings.DismountEnabled.Value) return;
             var attach = __instance.GetAttachPoint();
-            var mount0 = attach ? attach.GetComponentInParent<Character>() : null;
-            var sadle0 = mount0 ? mount0.GetComponentInChildren<Sadle>() : null;
-            if (!sadle0 || sadle0.m_attachPoint != attach) return;
+            var attachedMount = attach ? attach.GetComponentInParent<Character>() : null;
+            var attachedSadle = attachedMount ? attachedMount.GetComponentInChildren<Sadle>() : null;
+            if (!attachedSadle || attachedSadle.m_attachPoint != attach) return;
 
             var dis = __instance.GetComponent<Dismounter>();
             if (dis) {
                 __state = dis.HipNow();
                 if (!float.IsNaN(__state.x) && MotionSettings.DismountToGround.Value) {
-                    if (Dismounter.Lox(mount0)) {
+                    if (Dismounter.Lox(attachedMount)) {
                         // A failed Lox preparation restores the NaN marker, so Postfix plays
                         // nothing.
-                        if (!dis.PrepareLox(mount0, __state)) __state.x = float.NaN;
+                        if (!dis.PrepareLox(attachedMount, __state)) __state.x = float.NaN;
                     } else {
-                        dis.PrepareGround(sadle0);
+                        dis.PrepareGround(attachedSadle);
                     }
                 }
             }
-            leavingMount = mount0;
+            leavingMount = attachedMount;
         }
         private static void Postfix(Player __instance, Vector3 __state) {
             // Still attached means AttachStop did not detach, so nothing is played.
