@@ -1,7 +1,7 @@
 // The "mount" scene: a tall saddled lox and a lower saddled wolf on flat ground. The player mounts
-// each from the side (B12: the climb picked, the hips' path from the ground to the seat, the mount
-// held with its animator slowed), rides with his hands on the reins' hoops (B14), and dismounts
-// with DismountToGround on and off (B13: the path down to the ground beside the mount).
+// each from the side (the climb picked, the hips' path from the ground to the seat, the mount
+// held with its animator slowed), rides with his hands on the reins' hoops, and dismounts
+// with DismountToGround on and off (the path down to the ground beside the mount).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -44,7 +44,7 @@ namespace ValheimHost
             MotionSettings.DismountToGround.Value = toGround;
         }
 
-        /// <summary>B12: walks the player to the mount's side, attaches him to the seat and plays the climb through.</summary>
+        /// <summary>Walks the player to the mount's side, attaches him to the seat and plays the climb through.</summary>
         private static void Mount(Character mount, float side)
         {
             Sadle sadle = mount.GetComponentInChildren<Sadle>();
@@ -60,12 +60,12 @@ namespace ValheimHost
             if (!climber.Climbing)
             {
                 Loop.Step();
-                Console.WriteLine("B12 climb: none played; seated at once, hips " + Hips(mount));
+                Console.WriteLine("Climb: none played; seated at once, hips " + Hips(mount));
                 return;
             }
-            Climb clip = Traverse.Create(climber).Field("sub").GetValue<Climb>();
+            Climb clip = Traverse.Create(climber).Field("climb").GetValue<Climb>();
             float s = Traverse.Create(climber).Field("s").GetValue<float>();
-            Console.WriteLine("B12 climb: \"" + clip.Name + "\" (rise " + clip.Rise.ToString("0.00") + " m, " + clip.Duration.ToString("0.0")
+            Console.WriteLine("Climb: \"" + clip.Name + "\" (rise " + clip.Rise.ToString("0.00") + " m, " + clip.Duration.ToString("0.0")
                 + " s), " + (s * clip.Side < 0f ? "mirrored to the left" : "as authored, from the right"));
             Vector3 start = mount.transform.position;
             // The rider steers forward all the while: the held mount must not go.
@@ -87,17 +87,17 @@ namespace ValheimHost
                 + body.constraints + ", AI " + (mount.GetComponent<MonsterAI>().enabled ? "on" : "off"));
         }
 
-        /// <summary>B14: rides forward for a second, the hands against the reins' hoops.</summary>
+        /// <summary>Rides forward for a second, the hands against the reins' hoops.</summary>
         private static void Ride(Character mount)
         {
             SkinnedMeshRenderer saddle = mount.GetComponentInChildren<SkinnedMeshRenderer>();
-            SaddleNoRein reins = SaddleNoRein.Halt(saddle.sharedMesh);
+            SaddleNoRein reins = SaddleNoRein.Read(saddle.sharedMesh);
             Animator rig = player.m_visual.GetComponent<Animator>();
             World.Frames(50, i =>
             {
                 mount.SetMoveDir(mount.transform.forward);
                 if (i % 25 != 24) return;
-                string line = "B14 riding, mount at z " + mount.transform.position.z.ToString("0.00") + ": hand to hoop";
+                string line = "Riding, mount at z " + mount.transform.position.z.ToString("0.00") + ": hand to hoop";
                 for (int k = 0; k < 2; k++)
                 {
                     Vector3 hoop;
@@ -112,7 +112,7 @@ namespace ValheimHost
             World.Frames(10);
         }
 
-        /// <summary>B13: the player looks from the dismount side (the camera there) and gets off.</summary>
+        /// <summary>The player looks from the dismount side (the camera there) and gets off.</summary>
         private static void Dismount(Character mount, float side)
         {
             GameCamera.instance.transform.position = player.transform.position + player.transform.right * side * 3f;
@@ -121,15 +121,15 @@ namespace ValheimHost
             Traverse state = Traverse.Create(dis);
             if (state.Field("t").GetValue<float>() < 0f)
             {
-                Console.WriteLine("B13 dismount: none played; the game set him down at " + player.transform.position);
+                Console.WriteLine("Dismount: none played; the game set him down at " + player.transform.position);
                 World.Frames(60);
                 return;
             }
-            Dismount clip = state.Field("lowClip").GetValue<Dismount>();
+            Dismount clip = state.Field("groundClip").GetValue<Dismount>();
             bool ground = state.Field("groundReady").GetValue<bool>();
             Animator anim = mount.m_visual.GetComponent<Animator>();
             bool lox = state.Field("loxReady").GetValue<bool>();
-            Console.WriteLine("B13 dismount: " + (!ground ? "standing up where the game set him down"
+            Console.WriteLine("Dismount: " + (!ground ? "standing up where the game set him down"
                 : "to the ground, clip " + (lox ? "LoxDismount" : clip != null ? "\"" + clip.Name + "\"" : "built-in")) + ", mount animator speed "
                 + anim.speed.ToString("0.00"));
             int frame = 0;

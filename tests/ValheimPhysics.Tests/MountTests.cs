@@ -1,4 +1,4 @@
-// Jobs B12 (climb), B13 (dismount) and B14 (hands on the reins) through the loaded plug-in, then
+// The climb, the dismount and the hands on the reins through the loaded plug-in, then
 // the rules they rest on: the climb pick, mirroring, the foothold and stirrup measures, Frozen,
 // Body's claim and limits, and the dismount clip pick.
 using System;
@@ -25,7 +25,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B12_MountingClimbsFromTheGroundToTheSeatWhileTheMountIsHeld()
+        public void MountingClimbsFromTheGroundToTheSeatWhileTheMountIsHeld()
         {
             Character mount = Mount("Wolf", 1.5f);
             Player player = Rider(new Vector3(1.8f, 0f, 0f));
@@ -49,7 +49,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B13_LeavingTheSaddleClimbsDownToTheGroundBesideTheMount()
+        public void LeavingTheSaddleClimbsDownToTheGroundBesideTheMount()
         {
             host.Set(MotionSettings.ClimbEnabled, false);
             Character mount = Mount("Wolf", 1.5f);
@@ -60,7 +60,7 @@ namespace ValheimPhysics.Tests
             GameCamera.instance.transform.position = player.transform.position + Vector3.right * 3f;
             player.AttachStop();
             Dismounter dis = player.GetComponent<Dismounter>();
-            Assert.Equal("Low", Traverse.Create(dis).Field("lowClip").GetValue<Dismount>().Name);
+            Assert.Equal("Low", Traverse.Create(dis).Field("groundClip").GetValue<Dismount>().Name);
             PluginHost.Frames(1);
             Assert.True(Hips(player).y > 1.7f, "the hips start in the saddle");
             Assert.Equal(0.3f, mount.m_visual.GetComponent<Animator>().speed, 4);
@@ -73,7 +73,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B13_LeavingTheLoxsSaddleOnDryLandPlaysItsOwnDismountToTheGround()
+        public void LeavingTheLoxsSaddleOnDryLandPlaysItsOwnDismountToTheGround()
         {
             host.Set(MotionSettings.ClimbEnabled, false);
             Character mount = Mount("Lox", 3.6f);
@@ -106,7 +106,7 @@ namespace ValheimPhysics.Tests
         }
 
         [Fact]
-        public void B14_RidingTheHandsHoldTheReinsHoops()
+        public void RidingTheHandsHoldTheReinsHoops()
         {
             host.Set(MotionSettings.ClimbEnabled, false);
             host.Set(MotionSettings.DismountEnabled, false);
@@ -156,7 +156,7 @@ namespace ValheimPhysics.Tests
             Func<float, string> pick = rise =>
             {
                 climber.Play(sadle, Seat(mount).position + new Vector3(1.8f, -rise, 0f));
-                string name = Traverse.Create(climber).Field("sub").GetValue<Climb>().Name;
+                string name = Traverse.Create(climber).Field("climb").GetValue<Climb>().Name;
                 climber.Stop();
                 return name;
             };
@@ -303,7 +303,7 @@ namespace ValheimPhysics.Tests
                 sadle.transform.localPosition = new Vector3(0f, drop - 0.1f, 0f);
                 PluginHost.Frames(1);
                 dis.PrepareGround(sadle);
-                Dismount clip = Traverse.Create(dis).Field("lowClip").GetValue<Dismount>();
+                Dismount clip = Traverse.Create(dis).Field("groundClip").GetValue<Dismount>();
                 return clip != null ? clip.Name : null;
             };
             Assert.Equal("Low", pick(1.5f));

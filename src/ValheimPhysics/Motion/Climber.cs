@@ -21,7 +21,7 @@ namespace ValheimPhysics.Motion
         /// Field defaults only. Play picks the climb and sets every field that Pose reads, and t
         /// below zero means no climb is running.
         /// </summary>
-        Climb sub = Climbs.All[0];
+        Climb climb = Climbs.All[0];
         float t = -1f;
         float s = 1f;                       // side: +1 left
         readonly Vector3[] dirs = new Vector3[11];
@@ -51,8 +51,8 @@ namespace ValheimPhysics.Motion
         /// The fade into the seated pose starts here. Example: Finish 3.0 and Duration 3.5 give
         /// min(3.6, 3.2) = 3.2, so the blend always leaves at least 0.3 s before the end.
         /// </summary>
-        float SitTime { get { return Mathf.Min(sub.Finish + 0.6f, sub.Duration - 0.3f); } }
-        float StartAt { get { return sub.StartTime; } }
+        float SitTime { get { return Mathf.Min(climb.Finish + 0.6f, climb.Duration - 0.3f); } }
+        float StartAt { get { return climb.StartTime; } }
 
         internal bool Climbing { get { return t >= 0f; } }
 
@@ -84,10 +84,10 @@ namespace ValheimPhysics.Motion
             stirrup = StirrupOnBelly(y0);
 
             // The foot stops on the leg. With no leg to read it keeps out of the belly.
-            float house = Mathf.Max(Mathf.Abs(stirrup.x) + 0.6f, Width(y0, y0 + 1.8f) + 0.45f);
+            float footOut = Mathf.Max(Mathf.Abs(stirrup.x) + 0.6f, Width(y0, y0 + 1.8f) + 0.45f);
             // Example: with a stirrup 0.5 out and a widest slice of 0.9 over the first 1.8 m,
-            // house is max(1.1, 1.35) = 1.35.
-            ground = new Vector3(s * house, y0, 0.1f);
+            // footOut is max(1.1, 1.35) = 1.35.
+            ground = new Vector3(s * footOut, y0, 0.1f);
             Vector3 step = new Vector3(p0.x - ground.x, 0f, p0.z - ground.z);
             if (step.magnitude > 2.0f)       // the start is too far out for the reach
             {
@@ -108,7 +108,7 @@ namespace ValheimPhysics.Motion
 
             // rise is the seat's height above the start point.
             float rise = -p0.y;
-            float step2 = float.MaxValue;
+            float best = float.MaxValue;
             foreach (var c in Climbs.All)
             {
                 // The nearest climb is picked by ratio, not by difference, and both sides are
@@ -116,13 +116,13 @@ namespace ValheimPhysics.Motion
                 // climb and |ln 1.33| = 0.29 against a 2.0 climb, so 1.2 wins.
                 float d = Mathf.Abs(Mathf.Log(Mathf.Max(0.3f, c.Rise) /
                                               Mathf.Max(0.3f, rise)));
-                if (d < step2) { step2 = d; sub = c; }
+                if (d < best) { best = d; climb = c; }
             }
 
             // Below the Lox's height the medium climb is used instead.
-            if (rise <= 3.45f && sub.Name == "Lox")
+            if (rise <= 3.45f && climb.Name == "Lox")
                 foreach (var c in Climbs.All)
-                    if (c.Name == "Medium") sub = c;
+                    if (c.Name == "Medium") climb = c;
 
             // A creature the catalogue names gets its own climb. A creature the
             // catalogue does not name keeps the step form that fits its rise.
@@ -131,11 +131,11 @@ namespace ValheimPhysics.Motion
             // that fallback. With no break, the last matching entry in Climbs.All wins.
             if (kind != null)
                 foreach (var c in Climbs.All)
-                    if (c.Name == kind) sub = c;
+                    if (c.Name == kind) climb = c;
             // These climbs have no stirrup beat. The far foot stays planted on the ground, and the
             // stirrup target is ignored in Pose.
-            noStirrup = sub.Name == "Lox" || sub.Name == "Askvin" || sub.Name == "Tall" || sub.Name == "Huge";
-            if (sub.Name == "Askvin")
+            noStirrup = climb.Name == "Lox" || climb.Name == "Askvin" || climb.Name == "Tall" || climb.Name == "Huge";
+            if (climb.Name == "Askvin")
             {
                 // The foothold is read on the body at hip height, close to the saddle,
                 // rather than out at his side.
@@ -162,8 +162,8 @@ namespace ValheimPhysics.Motion
             outerFoot0 = Vector3.zero;
             // These climbs lead with the other leg, so the near and far legs and the key limbs
             // swap in Sample and Pose.
-            swapLegs = sub.Name == "Shoulder" || sub.Name == "Moose" || sub.Name == "Askvin";
-            if (sub.Name == "Shoulder" || sub.Name == "Moose")
+            swapLegs = climb.Name == "Shoulder" || climb.Name == "Moose" || climb.Name == "Askvin";
+            if (climb.Name == "Shoulder" || climb.Name == "Moose")
             {
                 // The foot steps onto the shoulder, not onto the belly under it: the
                 // stirrup is the skin that is already there, and the ground is moved
@@ -189,10 +189,10 @@ namespace ValheimPhysics.Motion
             }
 
             // When the player already stands at the foothold the foot has nowhere to go.
-            Vector3 pull2 = new Vector3(p0.x - ground.x, 0f, p0.z - ground.z);
+            Vector3 gap = new Vector3(p0.x - ground.x, 0f, p0.z - ground.z);
             // Within 45 cm the foothold becomes the start point itself, so the near foot does not
             // shuffle a few centimetres.
-            if (pull2.magnitude < 0.45f)
+            if (gap.magnitude < 0.45f)
             {
                 ground = new Vector3(p0.x, y0, p0.z);
                 goAround = false;
@@ -254,10 +254,10 @@ namespace ValheimPhysics.Motion
 
         void BraceOnPose(int k, float w)
         {
-            Transform a = body.seg[k], b = body.seg[k + 2], w3 = body.segChild[k + 2];
-            if (a == null || b == null || w3 == null || w <= 0f) return;
+            Transform a = body.seg[k], b = body.seg[k + 2], tip = body.segChild[k + 2];
+            if (a == null || b == null || tip == null || w <= 0f) return;
 
-            Vector3 hand = w3.position;
+            Vector3 hand = tip.position;
             Vector3 on = hand;
             float best = float.MaxValue;
             foreach (var c in mountColliders)
@@ -285,7 +285,7 @@ namespace ValheimPhysics.Motion
             Vector3 toward = (hand - on).sqrMagnitude > 1e-8f ? (hand - on).normalized : (hand - mid).normalized;
             // The target is 3 cm out from the surface toward the hand, so the hand rests on the
             // surface rather than sinking into it.
-            Body.TwoBone(a, b, w3, on + toward * 0.03f, elbow.normalized, w * here);
+            Body.TwoBone(a, b, tip, on + toward * 0.03f, elbow.normalized, w * here);
         }
 
         void MeasureBody(Sadle saddle, float z)
@@ -307,11 +307,11 @@ namespace ValheimPhysics.Motion
                 float w = 0f;
                 // The probe point is 8 m out on the player's side. The nearest collider point from
                 // it is the body's outermost skin on that side.
-                Vector3 gone = transform.TransformPoint(new Vector3(s * 8f, y, z));
+                Vector3 probe = transform.TransformPoint(new Vector3(s * 8f, y, z));
                 foreach (var c in all)
                 {
                     if (c == null || !c.enabled || c.isTrigger || c.gameObject.layer == nonsolid) continue;
-                    Vector3 cp = transform.InverseTransformPoint(c.ClosestPoint(gone));
+                    Vector3 cp = transform.InverseTransformPoint(c.ClosestPoint(probe));
                     // Only points within 0.35 m of the slice height count. A slice nothing reaches
                     // keeps width 0.
                     if (Mathf.Abs(cp.y - y) < StepY * 1.75f && cp.x * s > w) w = cp.x * s;
@@ -437,9 +437,9 @@ namespace ValheimPhysics.Motion
             p0 = new Vector3(0f, y0, 0f);
             MeasureBody(saddle, 0.1f);
             stirrupR = StirrupOnBelly(y0);
-            float house = Mathf.Max(Mathf.Abs(stirrupR.x) + 0.6f, Width(y0, y0 + 1.8f) + 0.45f);
+            float footOut = Mathf.Max(Mathf.Abs(stirrupR.x) + 0.6f, Width(y0, y0 + 1.8f) + 0.45f);
             // These are the same foothold rules as Play, from a start straight under the seat.
-            groundR = new Vector3(s * house, y0, 0.1f);
+            groundR = new Vector3(s * footOut, y0, 0.1f);
         }
 
         void Update()
@@ -450,11 +450,11 @@ namespace ValheimPhysics.Motion
             // ClimbSpeed is floored at 0.1, so the climb always advances. HangSpeed only applies
             // to Standard between 1 and 1.9 s and never slows it below normal.
             if (dt > 0f) t += dt * Mathf.Max(0.1f, MotionSettings.ClimbSpeed.Value) *
-                ((sub.Name == "Standard" && t >= 1f && t < 1.9f)
+                ((climb.Name == "Standard" && t >= 1f && t < 1.9f)
                  ? Mathf.Max(1f, MotionSettings.HangSpeed.Value) : 1f);
 
             // done, dismounted, moved to another seat or dead
-            if (t >= sub.Duration || !player.IsAttached() || player.GetAttachPoint() != attach ||
+            if (t >= climb.Duration || !player.IsAttached() || player.GetAttachPoint() != attach ||
                 player.IsDead())
             { Finish(); return; }
 
@@ -483,10 +483,9 @@ namespace ValheimPhysics.Motion
         void Sample(float time, out Vector3 U, out Vector3 F)
         {
             // Keys are strictly increasing: place by a scan, not an estimate
-            float[][] ks = sub.Keys;
-            int jIndex = 0;
-            while (jIndex < ks.Length - 2 && time > ks[jIndex + 1][0]) jIndex++;
-            int j = jIndex;
+            float[][] ks = climb.Keys;
+            int j = 0;
+            while (j < ks.Length - 2 && time > ks[j + 1][0]) j++;
             float[] k0 = ks[j], k1 = ks[j + 1];
             // f is clamped, so times before the first key or after the last hold the end pose.
             float f = Mathf.Clamp01((time - k0[0]) / Mathf.Max(1e-4f, k1[0] - k0[0]));
@@ -517,7 +516,7 @@ namespace ValheimPhysics.Motion
                 }
             // A climb authored for the other side is mirrored. x is negated, and the five
             // left/right limb pairs swap, while direction 10 is left as is.
-            if (s * sub.Side < 0f)
+            if (s * climb.Side < 0f)
             {
                 if (hasHand)
                 {
@@ -560,9 +559,9 @@ namespace ValheimPhysics.Motion
             Vector3 seated = seatedHead + Vector3.up * 0.3f;
             // Standing head height is taken as 1.65 m above the start point, and seated head
             // height as the head plus 0.3 m.
-            Vector3 rate = new Vector3(seated.x, p0.y + 1.65f, seated.z);      // upright, on his own foot
-            float c = Body.Curve(sub.Curve, t);
-            return transform.TransformVector(Vector3.Lerp(rate, seated, c));
+            Vector3 standing = new Vector3(seated.x, p0.y + 1.65f, seated.z);      // upright, on his own foot
+            float c = Body.Curve(climb.Curve, t);
+            return transform.TransformVector(Vector3.Lerp(standing, seated, c));
         }
 
         void Reach(int k, Vector3 target, float w)
@@ -660,7 +659,7 @@ namespace ValheimPhysics.Motion
 
             // Full weight until SitTime, then fading to 0 at Duration, so the end of the climb
             // hands over to the game's seated pose.
-            float f = t < SitTime ? 1f : 1f - Body.Smooth(SitTime, sub.Duration, t);
+            float f = t < SitTime ? 1f : 1f - Body.Smooth(SitTime, climb.Duration, t);
 
             Vector3 U, F;
             Sample(t, out U, out F);
@@ -685,7 +684,7 @@ namespace ValheimPhysics.Motion
             if (body.head != null) seatedHead = L(body.head);
             Quaternion seated = Quaternion.Slerp(Quaternion.LookRotation(F, U),
                                                  Quaternion.identity, Body.Smooth(
-                Mathf.Lerp(StartAt, sub.Finish, 0.5f), SitTime, t));
+                Mathf.Lerp(StartAt, climb.Finish, 0.5f), SitTime, t));
             if (stepsOnBody)
             {
                 // climbing onto the body he first faces the mount's side, and only
@@ -717,10 +716,10 @@ namespace ValheimPhysics.Motion
                 want = Vector3.Lerp(want, stirrup - farTip,
                     Body.Smooth(Mathf.Max(half, StartAt - 0.7f),
                                 Mathf.Max(half + 0.1f, StartAt - 0.25f), t));
-            want = Vector3.Lerp(want, hips - hipsNow, Body.Curve(sub.Curve, t));
+            want = Vector3.Lerp(want, hips - hipsNow, Body.Curve(climb.Curve, t));
             // Until the hips are over the saddle they are kept outside the barrel.
-            float sat = 1f - Body.Smooth(Mathf.Lerp(StartAt, sub.Finish, 0.5f),
-                                         sub.Finish, t);
+            float sat = 1f - Body.Smooth(Mathf.Lerp(StartAt, climb.Finish, 0.5f),
+                                         climb.Finish, t);
             if (sat > 0f)
             {
                 // What stands in the way is read where the hips are going.
@@ -728,8 +727,8 @@ namespace ValheimPhysics.Motion
                 // The barrel is the widest slice from 0.2 below to 0.9 above where the hips are
                 // headed, plus 0.3 m.
                 float barrel = Width(yH - StepY, yH + 0.9f) + 0.3f;
-                float sat2 = (hipsNow.x + want.x) * s;
-                if (sat2 < barrel) want.x += s * (barrel - sat2) * sat;
+                float hipsOut = (hipsNow.x + want.x) * s;
+                if (hipsOut < barrel) want.x += s * (barrel - hipsOut) * sat;
             }
             // and the body stays level with the foothold along the mount at first
             if (stepsOnBody && !noStirrup)
@@ -737,8 +736,8 @@ namespace ValheimPhysics.Motion
                 float hold = 1f - Body.Smooth(StartAt, StartAt + 0.4f, t);
                 want.z = Mathf.Lerp(want.z, stirrup.z - 0.1f - hipsNow.z, hold);
             }
-            float last = sub.Finish - 0.6f;
-            float settle = Mathf.Min(SitTime, sub.Finish + 0.3f);
+            float last = climb.Finish - 0.6f;
+            float settle = Mathf.Min(SitTime, climb.Finish + 0.3f);
             float lift = 0f;
             if (stepsOnBody && !noStirrup && t > last && t < settle)
             {
@@ -749,20 +748,20 @@ namespace ValheimPhysics.Motion
             }
             v.position += transform.TransformVector(want * f);
 
-            Vector3 gone = transform.up;
+            Vector3 seatUp = transform.up;
             // On a tilted mount the body is turned back toward world up while climbing. The hips
             // are then moved back to where they stood, so the lean does not slide them.
-            if (Vector3.Angle(gone, Vector3.up) > 2f && body.hips != null)
+            if (Vector3.Angle(seatUp, Vector3.up) > 2f && body.hips != null)
             {
-                float lieBack = (1f - Body.Curve(sub.Curve, t)) * f;
+                float lieBack = (1f - Body.Curve(climb.Curve, t)) * f;
                 Vector3 kept = body.hips.position;
                 v.rotation = Quaternion.Slerp(Quaternion.identity,
-                    Quaternion.FromToRotation(gone, Vector3.up), lieBack) * v.rotation;
+                    Quaternion.FromToRotation(seatUp, Vector3.up), lieBack) * v.rotation;
                 v.position += kept - body.hips.position;
             }
 
             // The far foot comes up and steps onto the stirrup.
-            float reach = Body.Smooth(Mathf.Max(StepY, StartAt - 1.2f),
+            float reach = Body.Smooth(Mathf.Max(0.2f, StartAt - 1.2f),
                                       Mathf.Max(0.4f, StartAt - 0.8f), t)
                         * (1f - Body.Smooth(StartAt, StartAt + 0.4f, t)) * f;
             if (stepsOnBody && !noStirrup)
@@ -774,9 +773,9 @@ namespace ValheimPhysics.Motion
                 Vector3 rungL = new Vector3(ground.x - s * 0.25f, ground.y, stirrup.z);
                 Vector3 farSide = stirrup + new Vector3(s * 0.16f, 0.04f, 0f);
                 float over = Body.Smooth(0f, 0.6f, fwd);
-                float lift2 = Body.Smooth(0.45f, 1f, fwd);
+                float inward = Body.Smooth(0.45f, 1f, fwd);
                 Vector3 reachHold = new Vector3(
-                    Mathf.Lerp(rungL.x, farSide.x, lift2),
+                    Mathf.Lerp(rungL.x, farSide.x, inward),
                     Mathf.Lerp(rungL.y, farSide.y + 0.1f, over) - 0.1f * Body.Smooth(0.8f, 1f, fwd),
                     Mathf.Lerp(rungL.z, farSide.z, over));
                 float come = Body.Smooth(0f, 0.12f, t) * (1f - Body.Smooth(StartAt, StartAt + 0.4f, t)) * f;
@@ -799,7 +798,7 @@ namespace ValheimPhysics.Motion
             // With no stirrup the foot keeps to the ground in front of the flank.
             if (noStirrup)
             {
-                float plant = Body.Smooth(0f, StepY, t) *
+                float plant = Body.Smooth(0f, 0.2f, t) *
                     (1f - Body.Smooth(StartAt - 0.1f, StartAt + 0.25f, t)) * f;
                 // The planted far foot is set 0.3 m off the foothold along the mount, in front or
                 // behind depending on the leg.
@@ -811,9 +810,9 @@ namespace ValheimPhysics.Motion
             }
 
             // The arms brace on the mount, resting on it the way a hand rests on a surface.
-            float brace = Body.Smooth(Mathf.Max(StepY, StartAt - 1.0f),
+            float brace = Body.Smooth(Mathf.Max(0.2f, StartAt - 1.0f),
                                       Mathf.Max(0.4f, StartAt - 0.5f), t)
-                        * (1f - Body.Smooth(sub.Finish - 0.35f, sub.Finish + 0.05f, t)) * 0.6f * f;
+                        * (1f - Body.Smooth(climb.Finish - 0.35f, climb.Finish + 0.05f, t)) * 0.6f * f;
             if (brace > 0f && mountColliders.Length > 0)
                 for (int k = 0; k < 2; k++)
                     BraceOnPose(k, brace);

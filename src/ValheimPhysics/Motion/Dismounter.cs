@@ -12,7 +12,7 @@ namespace ValheimPhysics.Motion {
 
         private const float Crouch = 0.30f;
         private const float Standing = 0.65f;
-        private const float Finish0 = 0.95f;
+        private const float End = 0.95f;
 
         private static readonly Vector3[] Squat = {
             new Vector3(0.25f, -0.75f, 0.6f), new Vector3(0.10f, -0.4f, 0.9f),
@@ -34,8 +34,8 @@ namespace ValheimPhysics.Motion {
         internal Vector3 Offset { get; private set; }
 
         private Vector3 before;
-        private Vector3 o0;         // Measured once at the first frame: seated hips relative
-                                    // to the rig's hips, in the player's space.
+        private Vector3 seatedOffset; // Measured once at the first frame: seated hips relative
+                                      // to the rig's hips, in the player's space.
         private bool measured;
 
         private float sideSign = 1f;
@@ -48,7 +48,7 @@ namespace ValheimPhysics.Motion {
 
         private Vector3 saddleCam;    // Camera start when no seat is known
         private Vector3 saddlePos;    // Player position when the descent was prepared
-        private Vector3 selLocal;     // Seated hips in the saddle frame
+        private Vector3 seatedLocal;  // Seated hips in the saddle frame
         private readonly Vector3[] dirs = new Vector3[11];
 
         private Quaternion saddleRot; // Yaw of the rider when the descent was prepared
@@ -59,8 +59,8 @@ namespace ValheimPhysics.Motion {
         /// </summary>
         private float GroundDuration {
             get { return loxReady ? loxTimes[loxTimes.Length - 1] :
-                lowClip == null ? 3.33f : Mathf.Min(lowClip.Duration,
-                    (landing > 0f ? landing : lowClip.Duration) + 0.6f); }
+                groundClip == null ? 3.33f : Mathf.Min(groundClip.Duration,
+                    (landing > 0f ? landing : groundClip.Duration) + 0.6f); }
         }
         private Climber climber;
         private Transform seat;
@@ -68,19 +68,19 @@ namespace ValheimPhysics.Motion {
         private Character mountChar;
         private Frozen freeze;
         private float skinWidth;
-        private Dismount lowClip;
+        private Dismount groundClip;
         private SkinnedMeshRenderer saddleRenderer;
         private SaddleNoRein saddleR;
         private float[][] GroundKeys {
-            get { return lowClip == null ? Poses.FullDismount : lowClip.Keys; }
+            get { return groundClip == null ? Poses.FullDismount : groundClip.Keys; }
         }
         private float SideCurve(float x) {
-            return lowClip == null ? Body.Curve(Poses.DismountSideCurve, x)
-                                   : Body.Curve(lowClip.CurveX, x);
+            return groundClip == null ? Body.Curve(Poses.DismountSideCurve, x)
+                                   : Body.Curve(groundClip.CurveX, x);
         }
-        private float CurveLow(float x) {
-            return lowClip == null ? Body.Curve(Poses.DismountCurve, x)
-                                   : Body.Curve(lowClip.CurveY, x);
+        private float HeightCurve(float x) {
+            return groundClip == null ? Body.Curve(Poses.DismountCurve, x)
+                                   : Body.Curve(groundClip.CurveY, x);
         }
 
         private void Awake() {
@@ -109,15 +109,15 @@ namespace ValheimPhysics.Motion {
             measured = false;
             t = 0f;
             // saddleRot and saddlePos come from PrepareGround, which must run first.
-            selLocal = Quaternion.Inverse(saddleRot) * (before - saddlePos);
+            seatedLocal = Quaternion.Inverse(saddleRot) * (before - saddlePos);
             // Place transform and rigidbody at the ground target.
             if (groundReady) {
                 transform.position = groundW;
                 transform.rotation = endRot;
-                Rigidbody body = fBody(player);
-                if (body) {
-                    body.position = groundW;
-                    body.linearVelocity = Vector3.zero;
+                Rigidbody rb = fBody(player);
+                if (rb) {
+                    rb.position = groundW;
+                    rb.linearVelocity = Vector3.zero;
                 }
             }
         }
@@ -132,10 +132,10 @@ namespace ValheimPhysics.Motion {
                 // Over the last 0.30 s the camera moves from the clip's head to eye height above
                 // the landing.
                 target = Vector3.Lerp(LoxPoint(loxClip.Heads, LoxFrame), at,
-                    Body.Smooth(GroundDuration - Crouch, GroundDuration, t));
+                    Body.Smooth(GroundDuration - 0.30f, GroundDuration, t));
                 return true;
             }
-            float d = CurveLow(t);
+            float d = HeightCurve(t);
             Vector3 from = seat ? seat.position + Vector3.up : saddleCam;
             target = Vector3.Lerp(from, at, d);
             return true;
@@ -184,20 +184,20 @@ namespace ValheimPhysics.Motion {
             // Drops under 2.2 use "Low", over 3.45 "Lox", over 2.6 "Moose". From 2.2 to 2.6 no
             // clip is chosen and the built-in keys are used. A mount-specific clip replaces this
             // when one is named, and an unknown name also falls back to the built-in keys.
-            lowClip = drop < 2.2f ? DismountByName("Low")
+            groundClip = drop < 2.2f ? DismountByName("Low")
                     : drop > 3.45f ? DismountByName("Lox")
                     : drop > 2.6f ? DismountByName("Moose")
                     : null;
-            string lowClipName = MountClips.ClipForMount(saddle.GetCharacter(), false);
-            if (lowClipName != null) { lowClip = DismountByName(lowClipName); }
+            string clipName = MountClips.ClipForMount(saddle.GetCharacter(), false);
+            if (clipName != null) { groundClip = DismountByName(clipName); }
             // Askvin: land beside the measured body width instead.
             skinWidth = 0f;
-            if (lowClip != null && lowClip.Name == "Askvin" &&
+            if (groundClip != null && groundClip.Name == "Askvin" &&
                 Climber.FootOnBody(saddle.GetCharacter(), transform.position,
                     transform.rotation, saddleGround + 0.9f, sideSign, -0.4f, 0.4f,
-                    out Vector3 body)) {
+                    out Vector3 onBody)) {
                 // The landing sits 0.45 beyond the measured width, which is reduced by 0.06.
-                skinWidth = Mathf.Abs(body.x) - 0.06f;
+                skinWidth = Mathf.Abs(onBody.x) - 0.06f;
                 groundW = transform.TransformPoint(
                     new Vector3(sideSign * (skinWidth + 0.45f), saddleGround, 0.1f));
                 if (Physics.Raycast(groundW + Vector3.up * 2.5f, Vector3.down, out h,
@@ -207,10 +207,10 @@ namespace ValheimPhysics.Motion {
             }
             // Where the clip's height curve comes back up to full height.
             landing = -1f;
-            if (lowClip != null) {
+            if (groundClip != null) {
                 // Takes the first key at or above 0.98, so keys must be in time order. It stays -1
                 // when none reaches it.
-                foreach (float[] k in lowClip.CurveY) {
+                foreach (float[] k in groundClip.CurveY) {
                     if (k[1] >= 0.98f) { landing = k[0]; break; }
                 }
             }
@@ -221,7 +221,7 @@ namespace ValheimPhysics.Motion {
                 saddleRenderer = saddle.GetComponentInChildren<SkinnedMeshRenderer>();
             }
             saddleR = saddleRenderer && saddleRenderer.sharedMesh
-                ? SaddleNoRein.Halt(saddleRenderer.sharedMesh) : null;
+                ? SaddleNoRein.Read(saddleRenderer.sharedMesh) : null;
             Character mount = saddle.GetCharacter();
             mountAI = mount ? mount.GetComponent<MonsterAI>() : null;
             mountChar = mount;
@@ -232,8 +232,8 @@ namespace ValheimPhysics.Motion {
             saddleCam = transform.position + Vector3.up;   // the camera anchors here
             // The forward vector of the last key, mirrored by side, is snapped to whole quarter
             // turns. Forward (1, 0, 0.2) gives 78.7 degrees, which rounds to 90.
-            float[] n = GroundKeys[GroundKeys.Length - 1];
-            Vector3 dir = new Vector3(n[4] * sideSign, 0f, n[6]);
+            float[] last = GroundKeys[GroundKeys.Length - 1];
+            Vector3 dir = new Vector3(last[4] * sideSign, 0f, last[6]);
             float rot = Mathf.Round(Mathf.Atan2(dir.x, dir.z)
                                     * Mathf.Rad2Deg / 90f) * 90f;
             endRot = saddleRot * Quaternion.Euler(0f, rot, 0f);
@@ -248,8 +248,8 @@ namespace ValheimPhysics.Motion {
             return Vector3.Dot(off, transform.right) >= 0f ? 1f : -1f;
         }
 
-        private static ValheimPhysics.MotionData.Mount.Dismount DismountByName(string n) {
-            foreach (ValheimPhysics.MotionData.Mount.Dismount m in Dismounts.All) {
+        private static Dismount DismountByName(string n) {
+            foreach (Dismount m in Dismounts.All) {
                 if (m.Name == n) { return m; }
             }
             return null;
@@ -298,7 +298,7 @@ namespace ValheimPhysics.Motion {
             Transform visual = body.visual;
             float land = GroundDuration;
             // The pose fades out over the last 0.30 s before GroundDuration.
-            float d = 1f - Body.Smooth(land - Crouch, land, t);
+            float d = 1f - Body.Smooth(land - 0.30f, land, t);
             SampleFull(Mathf.Min(t, land), out Vector3 U, out Vector3 F);
             // Straighten up toward the end of the clip.
             float guardLift = Body.Smooth(land - 1.0f, land - 0.6f, t);
@@ -317,18 +317,18 @@ namespace ValheimPhysics.Motion {
             body.Write(dirs, d, 0.8f);
             // Hips follow the clip's side and height curves from the seated hips to the
             // ground target, in the saddle frame.
-            int left = sideSign > 0f ? 7 : 6;
+            int foot = sideSign > 0f ? 7 : 6;
             Vector3 hips = body.hips.position;
-            Vector3 fr = body.segChild[left].position;
+            Vector3 footPos = body.segChild[foot].position;
             Quaternion invSpin = Quaternion.Inverse(spin);
-            Vector3 end0 = selLocal;
+            Vector3 start = seatedLocal;
             // The end hip position is the landing point in the saddle frame, 0.95 above it.
-            Vector3 end = invSpin * (groundW - at) + Vector3.up * Finish0;
+            Vector3 end = invSpin * (groundW - at) + Vector3.up * 0.95f;
             float side = SideCurve(t);
-            float lift = CurveLow(t);
-            Vector3 lane = new Vector3(Mathf.Lerp(end0.x, end.x, side),
-                                       Mathf.Lerp(end0.y, end.y, lift),
-                                       Mathf.Lerp(end0.z, end.z, side));
+            float lift = HeightCurve(t);
+            Vector3 lane = new Vector3(Mathf.Lerp(start.x, end.x, side),
+                                       Mathf.Lerp(start.y, end.y, lift),
+                                       Mathf.Lerp(start.z, end.z, side));
             // Keep the hips outside the mount's width.
             if (climber) {
                 float width = skinWidth > 0f
@@ -344,14 +344,14 @@ namespace ValheimPhysics.Motion {
             }
             Vector3 want = at + spin * lane - hips;
             // Near the end, move the foot onto the ground target.
-            want = Vector3.Lerp(want, groundW - fr,
+            want = Vector3.Lerp(want, groundW - footPos,
                 Body.Smooth(land - 0.93f, land - 0.53f, t));
             // Keep this call's placement in Offset.
             Vector3 previous = visual.position;
             visual.position += want * d;
             Offset = visual.position - previous;
             // Hands grip the saddle or the mount only for the fallback clip.
-            float climb = lowClip != null ? 0f
+            float climb = groundClip != null ? 0f
                 : Body.Smooth(0.15f, 0.50f, t) * (1f - Body.Smooth(2.1f, 2.6f, t)) * 0.6f * d;
             if (climb > 0f && climber) {
                 int sideHand = sideSign > 0f ? 0 : 1;
@@ -359,13 +359,13 @@ namespace ValheimPhysics.Motion {
                 // A saddle hoop, or the mount's surface beside the seat.
                 if (SideHoop(at, spin, out Vector3 stirrup) ||
                     climber.OnSurfaceOf(at + spin * new Vector3(
-                        sideSign * Crouch, -0.05f, -0.1f), out stirrup)) {
+                        sideSign * 0.30f, -0.05f, -0.1f), out stirrup)) {
                     Grip(sideHand, Lowered(stirrup, at), climb);
                 }
                 // The far hand's reach moves across to the dismount side between 1.2 and 1.8 s.
                 float reach = Mathf.Lerp(-sideSign * 0.2f, sideSign * 0.25f,
                     Body.Smooth(1.2f, 1.8f, t));
-                if (climber.OnSurfaceOf(at + spin * new Vector3(reach, 0f, Crouch),
+                if (climber.OnSurfaceOf(at + spin * new Vector3(reach, 0f, 0.30f),
                         out Vector3 ramp)) {
                     Grip(footHand, Lowered(ramp, at), climb);
                 }
@@ -398,11 +398,11 @@ namespace ValheimPhysics.Motion {
         private void Grip(int k, Vector3 target, float w) {
             Transform a = body.seg[k], b = body.seg[k + 2], e = body.segChild[k + 2];
             if (!a || !b || !e || w <= 0f) { return; }
-            Vector3 up = -body.visual.up + body.visual.right * (k == 0 ? 0.5f : -0.5f);
+            Vector3 bend = -body.visual.up + body.visual.right * (k == 0 ? 0.5f : -0.5f);
             // The target is pulled back 0.06 along the forearm, so the hand's end lands on the
             // surface rather than inside it.
             Body.TwoBone(a, b, e, target - (e.position - b.position).normalized * 0.06f,
-                up, w);
+                bend, w);
         }
 
         internal static bool Lox(Character mount) {
@@ -450,12 +450,12 @@ namespace ValheimPhysics.Motion {
             saddleRot = YawOnly(transform.rotation);
             // The clip's first hip frame is placed on the seated hips.
             loxOrigin = seatedHip - saddleRot * loxClip.Hips[0];
-            int landing = loxClip.Times.Length - 1;
-            Vector3 start = loxOrigin + saddleRot * loxClip.Hips[landing];
-            start.y = loxOrigin.y;
+            int last = loxClip.Times.Length - 1;
+            Vector3 end = loxOrigin + saddleRot * loxClip.Hips[last];
+            end.y = loxOrigin.y;
             // The landing must be within 0.25 of the clip's base height. Each contact must then be
             // within 0.06 of the landing.
-            if (!TryLoxGround(start, out groundW) ||
+            if (!TryLoxGround(end, out groundW) ||
                 Mathf.Abs(groundW.y - loxOrigin.y) > 0.25f) {
                 return SkipLox("ground height or slope");
             }
@@ -569,13 +569,13 @@ namespace ValheimPhysics.Motion {
         /// </summary>
         private float LoxFrame {
             get {
-                float[] t = loxTimes;
-                int i = System.Array.BinarySearch(t, this.t);
+                float[] times = loxTimes;
+                int i = System.Array.BinarySearch(times, t);
                 if (i >= 0) { return i; }
                 int next = ~i;
-                if (next >= t.Length) { return t.Length - 1; }
+                if (next >= times.Length) { return times.Length - 1; }
                 int previous = next - 1;
-                return previous + Mathf.InverseLerp(t[previous], t[next], this.t);
+                return previous + Mathf.InverseLerp(times[previous], times[next], t);
             }
         }
 
@@ -656,7 +656,7 @@ namespace ValheimPhysics.Motion {
             }
 
             // Stop when the clip ends or the rider is interrupted.
-            if (t >= (groundReady ? GroundDuration : Finish0) || player.IsAttached() ||
+            if (t >= (groundReady ? GroundDuration : End) || player.IsAttached() ||
                 player.IsDead() ||
                 (loxReady && (!mountChar || mountChar.IsDead() ||
                     player.InWater() || player.IsStaggering()))) {
@@ -666,8 +666,8 @@ namespace ValheimPhysics.Motion {
             if (groundReady) {
                 // Hold the player at the landing point.
                 transform.position = groundW;
-                Rigidbody body = fBody(player);
-                if (body) { body.linearVelocity = Vector3.zero; }
+                Rigidbody rb = fBody(player);
+                if (rb) { rb.linearVelocity = Vector3.zero; }
                 // Keep the mount's AI held.
                 if (freeze != null) { freeze.Keep(); }
             }
@@ -708,7 +708,7 @@ namespace ValheimPhysics.Motion {
             Transform visual = body.visual;
             // Fades in over 0.15 s and out from 0.65 to 0.95 s. u moves from crouch to upright
             // between 0.30 and 0.65 s.
-            float d = Body.Smooth(0f, 0.15f, t) * (1f - Body.Smooth(Standing, Finish0, t));
+            float d = Body.Smooth(0f, 0.15f, t) * (1f - Body.Smooth(Standing, End, t));
             float u = Body.Smooth(Crouch, Standing, t);
 
             for (int i = 0; i < 11; i++) {
@@ -724,17 +724,17 @@ namespace ValheimPhysics.Motion {
             if (!measured && body.hips) {
                 // Measured once after the reset, in the player's space, so later visual moves do
                 // not change it.
-                o0 = transform.InverseTransformVector(before - body.hips.position);
+                seatedOffset = transform.InverseTransformVector(before - body.hips.position);
                 measured = true;
             }
             visual.localRotation = Quaternion.Slerp(Quaternion.identity,
                 Quaternion.LookRotation(Vector3.Cross(Vector3.right, F), F), d);
             body.Write(dirs, d, 0.8f);
 
-            float lowest = Mathf.Min(L(body.segChild[6]).y, L(body.segChild[7]).y);
+            float lowest = Mathf.Min(LocalPoint(body.segChild[6]).y, LocalPoint(body.segChild[7]).y);
             // Lifts the body so the lower foot ends at the player's origin.
             Vector3 standPelvis = new Vector3(0f, -lowest, 0f);
-            Vector3 want = Vector3.Lerp(o0, standPelvis, Body.Smooth(0.05f, Crouch, t));
+            Vector3 want = Vector3.Lerp(seatedOffset, standPelvis, Body.Smooth(0.05f, Crouch, t));
             // Keep this call's placement in Offset.
             Vector3 previous = visual.position;
             visual.position += transform.TransformVector(want * d);
@@ -742,7 +742,7 @@ namespace ValheimPhysics.Motion {
             body.RecordWritten();
         }
 
-        private Vector3 L(Transform b) {
+        private Vector3 LocalPoint(Transform b) {
             return b ? transform.InverseTransformPoint(b.position) : Vector3.zero;
         }
 

@@ -47,7 +47,7 @@ namespace ValheimPhysics.Motion
             Sadle sadle = mount ? mount.GetComponentInChildren<Sadle>() : null;
             if (!sadle || sadle.m_attachPoint != seat) return null;
             r = sadle.GetComponentInChildren<SkinnedMeshRenderer>();
-            return r && r.sharedMesh ? SaddleNoRein.Halt(r.sharedMesh) : null;
+            return r && r.sharedMesh ? SaddleNoRein.Read(r.sharedMesh) : null;
         }
 
         internal void Stop()

@@ -17,7 +17,7 @@ namespace ValheimPhysics.Motion
         private readonly int[] bone = { -1, -1 };
         private readonly Vector3[] onBone = new Vector3[2];
 
-        internal static SaddleNoRein Halt(Mesh mesh)
+        internal static SaddleNoRein Read(Mesh mesh)
         {
             SaddleNoRein saddle;
             if (read.TryGetValue(mesh, out saddle)) return saddle;

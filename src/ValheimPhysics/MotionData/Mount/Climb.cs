@@ -20,14 +20,14 @@ namespace ValheimPhysics.MotionData.Mount
 
         public readonly float[][] Keys;
 
-        public Climb(string nameStr, float dur, float rise,
-                float startPt, float endT, int sideSign, float[][] curve, float[][] keys)
+        public Climb(string name, float duration, float rise,
+                float startTime, float finish, int sideSign, float[][] curve, float[][] keys)
         {
-            Name = nameStr;
-            Duration = dur;
+            Name = name;
+            Duration = duration;
             Rise = rise;
-            StartTime = startPt;
-            Finish = endT;
+            StartTime = startTime;
+            Finish = finish;
             Side = sideSign;
             Curve = curve;
             Keys = keys;
