@@ -79,7 +79,7 @@ namespace Physics
                 // Converts the milliseconds since the last frame into owed updates; at 150 ups one
                 // update is due every 6.67 ms, so 20 ms adds 3.0.
                 long now = TickCount;
-                updateSum += ((float)(now - lastUpdate)) / (1000f / target_ups);
+                updateSum += (now - lastUpdate) / (1000f / target_ups);
                 lastUpdate = now;
                 int updatesRun = (int)updateSum;
 
