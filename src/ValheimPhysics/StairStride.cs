@@ -10,14 +10,12 @@ namespace ValheimPhysics
   // (Visual.localPosition), never above the body. Never while airborne.
   internal static class StairStride
   {
-    const float Smooth = 0.08f;
     const float MaxDown = 1f;
     const float MaxUp = 0.2f;
     const float RampProbe = 0.6f;
     const float RampReach = 1f;
     const float ContactGrace = 0.25f;         // ride out ramp lag
     const float Airborne = 0.45f;             // more drop than this and it is a leap
-    const float BehindLimit = 0.1f;
     const float AheadLimit = 0.72f;
     const float TreadRun = 0.66f;
     const float Stance = 0.11f;

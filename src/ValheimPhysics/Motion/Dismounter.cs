@@ -76,11 +76,11 @@ namespace ValheimPhysics.Motion {
         }
         private float SideCurve(float x) {
             return groundClip == null ? Body.Curve(Poses.DismountSideCurve, x)
-                                   : Body.Curve(groundClip.CurveX, x);
+                                      : Body.Curve(groundClip.CurveX, x);
         }
         private float HeightCurve(float x) {
             return groundClip == null ? Body.Curve(Poses.DismountCurve, x)
-                                   : Body.Curve(groundClip.CurveY, x);
+                                      : Body.Curve(groundClip.CurveY, x);
         }
 
         private void Awake() {
@@ -185,9 +185,9 @@ namespace ValheimPhysics.Motion {
             // clip is chosen and the built-in keys are used. A mount-specific clip replaces this
             // when one is named, and an unknown name also falls back to the built-in keys.
             groundClip = drop < 2.2f ? DismountByName("Low")
-                    : drop > 3.45f ? DismountByName("Lox")
-                    : drop > 2.6f ? DismountByName("Moose")
-                    : null;
+                       : drop > 3.45f ? DismountByName("Lox")
+                       : drop > 2.6f ? DismountByName("Moose")
+                       : null;
             string clipName = MountClips.ClipForMount(saddle.GetCharacter(), false);
             if (clipName != null) { groundClip = DismountByName(clipName); }
             // Askvin: land beside the measured body width instead.
@@ -569,13 +569,12 @@ namespace ValheimPhysics.Motion {
         /// </summary>
         private float LoxFrame {
             get {
-                float[] times = loxTimes;
-                int i = System.Array.BinarySearch(times, t);
+                int i = System.Array.BinarySearch(loxTimes, t);
                 if (i >= 0) { return i; }
                 int next = ~i;
-                if (next >= times.Length) { return times.Length - 1; }
+                if (next >= loxTimes.Length) { return loxTimes.Length - 1; }
                 int previous = next - 1;
-                return previous + Mathf.InverseLerp(times[previous], times[next], t);
+                return previous + Mathf.InverseLerp(loxTimes[previous], loxTimes[next], t);
             }
         }
 
